@@ -4,6 +4,33 @@ using System.Text.Json;
 
 namespace PathRecorder.Common
 {
+    /// <summary>
+    /// The Mars port byte: port n is device slot n, six trackers then four base stations.
+    /// </summary>
+    public enum PortState
+    {
+        TRACKER1,
+        TRACKER2,
+        TRACKER3,
+        TRACKER4,
+        TRACKER5,
+        TRACKER6,
+        BASE_STATION1,
+        BASE_STATION2,
+        BASE_STATION3,
+        BASE_STATION4
+    }
+
+    /// <summary>
+    /// What the payloads of a tool stream hold; written as one byte in the tool header.
+    /// </summary>
+    public enum enDataType
+    {
+        Default,
+        Calibration,
+        ToolCalibration
+    }
+
     internal class TrackerData
     {
         public int function { get; set; }
@@ -16,6 +43,7 @@ namespace PathRecorder.Common
         /// <summary>
         /// The version values can be set only here. The lists start empty rather than null.
         /// </summary>
+        [System.Text.Json.Serialization.JsonConstructor]
         public TrackerData(int versionMajor, int versionMinor, int versionBuild, int versionRevision)
         {
             VersionMajor = versionMajor;
@@ -26,6 +54,10 @@ namespace PathRecorder.Common
             timing = new TimeData();
             trackers = new List<Pose>();
             TrackersRaw = new List<Pose>();
+        }
+
+        public TrackerData() : this(0, 0, 0, 0)
+        {
         }
         public int VersionMajor { get;  }
         public int VersionMinor { get;  }

@@ -6,12 +6,19 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using System.Threading;
-using System.Windows.Media.Media3D;
-using System.Windows.Threading;
 using Sc = PathRecorder.Common.BRARIBEX.BRARIBEXConstant;
 
 namespace PathRecorder.Common
 {
+    /// <summary>
+    /// A line is written when its level is at most LOG_DEBUG_LEVEL, so ERROR comes before LOG.
+    /// </summary>
+    public enum LoggerLevel
+    {
+        ERROR,
+        LOG
+    }
+
     /// <summary>
     /// Front end for one tag. Every instance shares a single Logger, created once under loggerLock.
     /// Only levels less than or equal to LOG_DEBUG_LEVEL are written.

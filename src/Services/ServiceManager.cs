@@ -5,10 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using PathRecorder.Common;
 using PathRecorder.Common.BRARIBEX;
-using PathRecorder.Model;
 using PathRecorder.Services.DataRecord;
 using PathRecorder.Services.FbxLib;
-using PathRecorder.Services.VisualizeConvert;
 
 namespace PathRecorder.Services
 {

@@ -7,7 +7,8 @@ using PathRecorder.Common.BRARIBEX;
 namespace PathRecorder.Services.DataRecord
 {
 	/// <summary>
-	/// Tool stream framing: a 17-byte "brariBex" header once, then per-sample 19-byte "MARS" frames
+	/// Tool stream framing: a 22-byte "brariBex" header once (marker, length, version, data type,
+	/// frame rate, checksum), then per-sample 19-byte "MARS" frames
 	/// each followed by a payload.
 	/// </summary>
 	internal class ToolMessage : DataEncrypt
@@ -27,7 +28,7 @@ namespace PathRecorder.Services.DataRecord
 
 		protected const string DATA_START_MARKER = "MARS";
 
-		protected const int TOOL_HEADER_SIZE_VER1 = 16;
+		protected const int TOOL_HEADER_SIZE_VER1 = 21;
 
 		protected const int TOOL_MESSAGE_FIXED_SIZE_VER1 = 18;
 
@@ -59,7 +60,7 @@ namespace PathRecorder.Services.DataRecord
 
 		public ToolMessage()
 		{
-			HeaderData = new byte[17];
+			HeaderData = new byte[22];
 			MessageData = new byte[19];
 			marsmessage = new MarsMessage();
 		}
@@ -192,7 +193,7 @@ namespace PathRecorder.Services.DataRecord
 		{
 			if (HeaderData == null)
 			{
-				HeaderData = new byte[17];
+				HeaderData = new byte[22];
 			}
 			Array.Clear(HeaderData, 0, HeaderData.Length);
 			int startIndex = 0;
@@ -200,8 +201,8 @@ namespace PathRecorder.Services.DataRecord
 			{
 				Pack_string("brariBex").CopyTo(HeaderData, startIndex);
 				startIndex += "brariBex".Length;
-				// Length field after marker and itself: 17 - 8 - 2 = 7.
-				int stdInData = 17 - "brariBex".Length - 2;
+				// Length field after marker and itself: 22 - 8 - 2 = 12.
+				int stdInData = 22 - "brariBex".Length - 2;
 				Pack_be16(stdInData).CopyTo(HeaderData, startIndex);
 				startIndex += 2;
 				Version version = Version.Parse("0.1.0.0");
@@ -214,7 +215,7 @@ namespace PathRecorder.Services.DataRecord
 				Pack_be8((int)DataType).CopyTo(HeaderData, startIndex++);
 				Pack_float(FrameRate).CopyTo(HeaderData, startIndex);
 				startIndex += 4;
-				HeaderData[startIndex] = CalculateCheckSum(HeaderData, 0, 16);
+				HeaderData[startIndex] = CalculateCheckSum(HeaderData, 0, 21);
 			}
 			catch (Exception ex)
 			{
@@ -260,7 +261,7 @@ namespace PathRecorder.Services.DataRecord
 			}
 			if (version == version2)
 			{
-				toolMessageFormat.header_size = 16;
+				toolMessageFormat.header_size = 21;
 				toolMessageFormat.message_fixed_size = 18;
 			}
 			if (data.Length != toolMessageFormat.header_size + 1)

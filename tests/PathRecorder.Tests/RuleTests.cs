@@ -1,0 +1,198 @@
+using System;
+using System.IO;
+using System.Linq;
+using Abacus.DoublePrecision;
+using PathRecorder.Common;
+using PathRecorder.Common.BRARIBEX;
+using PathRecorder.Services.DataRecord;
+using Xunit;
+using static PathRecorder.Services.DataRecord.DataEncrypt;
+
+namespace PathRecorder.Tests
+{
+    /// <summary>
+    /// The rules the jobs rest on: the MARS and tool message packing, the FreeD D1 path, the
+    /// rotation, the address checks and the logger.
+    /// </summary>
+    public class RuleTests
+    {
+        private static byte[] PackedMars()
+        {
+            TrackerData data = new TrackerData(1, 2, 3, 4);
+            data.timing.ts = 1234.5;
+            data.timing.fr.numerator = 50;
+            data.timing.tc.hh = 10;
+            data.trackers.Add(new Pose(1.5, -2, 3, 0, 0, 0.6, 0.8, "SN1", new DateTime(2026, 1, 2), PortState.BASE_STATION2) { Zoom = 70000, bZoom = true });
+            MarsMessage mars = new MarsMessage();
+            mars.SetTrackerData(data);
+            return mars.PackMessage();
+        }
+
+        [Fact]
+        public void MarsMessageRoundTripsAndRejectsBadMessages()
+        {
+            byte[] packed = PackedMars();
+            MarsMessage mars = new MarsMessage();
+            Assert.True(mars.UnPackMessage(packed, out UnpackResult ok));
+            Assert.Equal(UnpackResult.SUCCESS, ok);
+            TrackerData back = mars.GetTrackerData();
+            Assert.Equal(new[] { 1, 2, 3, 4 }, new[] { back.VersionMajor, back.VersionMinor, back.VersionBuild, back.VersionRevision });
+            Assert.Equal(1234.5, back.timing.ts);
+            Assert.Equal(10, back.timing.tc.hh);
+            Pose pose = Assert.Single(back.trackers);
+            Assert.Equal((1.5, -2.0, 0.8, 70000, PortState.BASE_STATION2), (pose.Tx, pose.Ty, pose.Rw, pose.Zoom, pose.PortId));
+            Assert.StartsWith("SN1", pose.serial);
+
+            Assert.False(mars.UnPackMessage(packed.Take(5).ToArray(), out UnpackResult result));
+            Assert.Equal(UnpackResult.UNEXPECTED_DATA_LENGTH, result);
+
+            byte[] newer = (byte[])packed.Clone();
+            newer[1] = 2;
+            Assert.False(mars.UnPackMessage(newer, out result));
+            Assert.Equal(UnpackResult.UNSUPPORTED_VERSION, result);
+
+            byte[] badHeader = (byte[])packed.Clone();
+            badHeader[20] ^= 0xFF;
+            Assert.False(mars.UnPackMessage(badHeader, out result));
+            Assert.Equal(UnpackResult.INCORRECT_HEADER_CHECKSUM, result);
+
+            byte[] badData = (byte[])packed.Clone();
+            badData[40] ^= 0xFF;
+            Assert.False(mars.UnPackMessage(badData, out result));
+            Assert.Equal(UnpackResult.INCORRECT_DATA_CHECKSUM, result);
+        }
+
+        private static ToolMessage Reader(enDataType type, out byte[] header)
+        {
+            ToolMessage writer = new ToolMessage();
+            writer.SetDataType(type);
+            writer.SetFrameRate(59.94f);
+            header = writer.PackToolHeader();
+            ToolMessage reader = new ToolMessage();
+            Assert.True(reader.UnPackToolHeader(header, out string msg), msg);
+            return reader;
+        }
+
+        private static byte[] ToolFrame(byte[] payload)
+        {
+            ToolMessage writer = new ToolMessage();
+            writer.SetMarsDataMessage(payload);
+            writer.SetRecvTime(new DateTime(2026, 1, 1));
+            return writer.PackMessage();
+        }
+
+        [Fact]
+        public void ToolMessageRoundTripsAndRejectsBadMessages()
+        {
+            ToolMessage reader = Reader(enDataType.Calibration, out byte[] header);
+            Assert.Equal(59.94f, reader.GetFrameRate());
+            byte[] frame = ToolFrame(PackedMars());
+            Assert.True(reader.UnPackMessage(frame, out UnpackResult ok));
+            Assert.Equal(new DateTime(2026, 1, 1), reader.GetRecvTime());
+            Assert.Equal(1.5, Assert.Single(reader.GetTrackerData().trackers).Tx);
+
+            Assert.False(reader.UnPackMessage(frame.Take(10).ToArray(), out UnpackResult result));
+            Assert.Equal(UnpackResult.UNEXPECTED_DATA_LENGTH, result);
+            byte[] badMarker = (byte[])frame.Clone();
+            badMarker[0] = (byte)'X';
+            Assert.False(reader.UnPackMessage(badMarker, out result));
+            Assert.Equal(UnpackResult.INCORRECT_TOOL_MESSAGE_FORMAT, result);
+            byte[] badSum = (byte[])frame.Clone();
+            badSum[8] ^= 0xFF;
+            Assert.False(reader.UnPackMessage(badSum, out result));
+            Assert.Equal(UnpackResult.INCORRECT_TOOL_MESSAGE_CHECKSUM, result);
+            byte[] badPayload = (byte[])frame.Clone();
+            badPayload[19 + 40] ^= 0xFF;
+            Assert.False(reader.UnPackMessage(badPayload, out result));
+            Assert.Equal(UnpackResult.INCORRECT_DATA_CHECKSUM, result);
+
+            byte[] newerHeader = (byte[])header.Clone();
+            newerHeader[11] = 2;
+            Assert.False(new ToolMessage().UnPackToolHeader(newerHeader, out _));
+            byte[] badHeaderSum = (byte[])header.Clone();
+            badHeaderSum[17] ^= 0xFF;
+            Assert.False(new ToolMessage().UnPackToolHeader(badHeaderSum, out _));
+        }
+
+        [Fact]
+        public void FreeDPayloadBecomesAPoseOnTheToolCalibrationPath()
+        {
+            ToolMessage reader = Reader(enDataType.ToolCalibration, out _);
+            D1Message d1 = new D1Message();
+            d1.SetID(3);
+            d1.SetPanTiltRoll(90, -45.5, 0);
+            d1.SetXYZ(1500, -250.5, 0);
+            d1.SetZoom(1200);
+            Assert.True(reader.UnPackMessage(ToolFrame(d1.PackMessage()), out _));
+            Pose pose = Assert.Single(reader.GetTrackerData().trackers);
+            Assert.Equal((1.5, -0.2505, PortState.TRACKER3, true, 1200, false), (pose.Tx, pose.Ty, pose.PortId, pose.bZoom, pose.Zoom, pose.bFocus));
+            Quaternion expected = BRARIBEXRotation.EulerToQuat(new Vector3 { Z = Math.PI / 2, X = -45.5 * Math.PI / 180 }, "ZYX");
+            Assert.Equal(expected.I, pose.Rx, 6);
+            Assert.Equal(expected.K, pose.Rz, 6);
+            Assert.Equal(expected.U, pose.Rw, 6);
+
+            byte[] badD1 = d1.PackMessage();
+            badD1[28] ^= 0xFF;
+            Assert.False(reader.UnPackMessage(ToolFrame(badD1), out UnpackResult result));
+            Assert.Equal(UnpackResult.UNPACK_FREED_FAILED, result);
+        }
+
+        [Fact]
+        public void EulerToQuatComposesTheAxesInTheGivenOrder()
+        {
+            Assert.Equal(Math.PI, BRARIBEXRotation.DegreesToRadians(180), 12);
+            double h = Math.Sqrt(0.5);
+            Quaternion z = BRARIBEXRotation.EulerToQuat(new Vector3 { Z = Math.PI / 2 }, "ZYX");
+            Assert.Equal((0, 0, h, h), (z.I, z.J, Math.Round(z.K, 12), Math.Round(z.U, 12)), new RoundedComparer());
+
+            Vector3 zx = new Vector3 { Z = Math.PI / 2, X = Math.PI / 2 };
+            Quaternion zyx = BRARIBEXRotation.EulerToQuat(zx, "ZYX");
+            Assert.Equal((0.5, 0.5, 0.5, 0.5), (zyx.I, zyx.J, zyx.K, zyx.U), new RoundedComparer());
+            Quaternion xyz = BRARIBEXRotation.EulerToQuat(zx, "XYZ");
+            Assert.Equal((0.5, -0.5, 0.5, 0.5), (xyz.I, xyz.J, xyz.K, xyz.U), new RoundedComparer());
+        }
+
+        private class RoundedComparer : System.Collections.Generic.IEqualityComparer<(double, double, double, double)>
+        {
+            public bool Equals((double, double, double, double) a, (double, double, double, double) b)
+            {
+                return Math.Abs(a.Item1 - b.Item1) + Math.Abs(a.Item2 - b.Item2) + Math.Abs(a.Item3 - b.Item3) + Math.Abs(a.Item4 - b.Item4) < 1e-9;
+            }
+
+            public int GetHashCode((double, double, double, double) obj)
+            {
+                return 0;
+            }
+        }
+
+        [Fact]
+        public void AddressChecksHoldAtTheirEdges()
+        {
+            Assert.True(BRARIBEXCommonFunc.IsValidIP("255.255.255.255"));
+            Assert.True(BRARIBEXCommonFunc.IsValidIP("0.0.0.0"));
+            Assert.False(BRARIBEXCommonFunc.IsValidIP("255.255.255.256"));
+            Assert.False(BRARIBEXCommonFunc.IsValidIP("1.2.3"));
+            Assert.False(BRARIBEXCommonFunc.IsValidIP("1.2.3.4.5"));
+            Assert.False(BRARIBEXCommonFunc.IsValidIP(" "));
+            Assert.False(BRARIBEXCommonFunc.IsValidPort("1023"));
+            Assert.True(BRARIBEXCommonFunc.IsValidPort("1024"));
+            Assert.True(BRARIBEXCommonFunc.IsValidPort("65535"));
+            Assert.False(BRARIBEXCommonFunc.IsValidPort("65536"));
+            Assert.False(BRARIBEXCommonFunc.IsValidPort("99999"));
+            Assert.False(BRARIBEXCommonFunc.IsValidPort("55a"));
+            Assert.False(BRARIBEXCommonFunc.IsValidPort(null));
+            Assert.Equal("Mars at xxx.xxx.1.20:5500, xxx.xxx.0.1", BRARIBEXCommonFunc.ReplaceIP("Mars at 192.168.1.20:5500, 10.0.0.1"));
+        }
+
+        [Fact]
+        public void LoggerWritesItsLinesToTheLogFile()
+        {
+            LoggerAPI logger = new LoggerAPI("RuleTests");
+            string text = "logged " + Guid.NewGuid();
+            logger.WriteLine(LoggerLevel.ERROR, text);
+            logger.Flush();
+            Assert.True(TestEnv.WaitUntil(() => Directory.GetFiles(BRARIBEXConstant.LOG_PATH, BRARIBEXConstant.LOG_NAME + "_*.txt")
+                .Any(f => File.ReadAllText(f).Contains("| ERROR | RuleTests | " + text)), 5000));
+        }
+    }
+}

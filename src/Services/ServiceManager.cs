@@ -185,7 +185,7 @@ namespace PathRecorder.Services
                 }
                 logger.WriteLine(LoggerLevel.LOG, "Temporarily save to " + tempPath);
 
-                FbxConverter.RegisterCallback(LoggerCallback, StreamCallback);
+                FbxConverter.RegisterCallback(fbxLoggerCallback, fbxStreamCallback);
                 FbxConverter.FBXExport(inputRawPath, tempPath);
                 string dataSavePath = Path.Combine(outputFile,
                     Path.GetFileNameWithoutExtension(inputRawPath) + "_" + curTimeCode + ".fbx");
@@ -310,7 +310,7 @@ namespace PathRecorder.Services
                 // Reset so that a value left by an earlier import is not read as this file's
                 // length.
                 totalTime = 0;
-                FbxConverter.RegisterCallback(LoggerCallback, StreamCallback);
+                FbxConverter.RegisterCallback(fbxLoggerCallback, fbxStreamCallback);
                 // Blocks until the import finishes, then the temp copy is removed.
                 FbxConverter.FBXImport(GetTotalTimeCallback, tempInputFBXPath);
 
@@ -333,6 +333,10 @@ namespace PathRecorder.Services
         {
             logger.WriteLine(LoggerLevel.LOG, " FbxLib | " + value);
         }
+
+        // Held here so the native library's stored callbacks are not collected.
+        private static readonly FbxConverter.LoggerCallback fbxLoggerCallback = LoggerCallback;
+        private static readonly FbxConverter.StreamCallback fbxStreamCallback = StreamCallback;
 
         private static Action<string> DoStreamInterrupt = null;
         private static void StreamCallback(string value)

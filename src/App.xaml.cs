@@ -1,3 +1,4 @@
+using PathRecorder.Common;
 using PathRecorder.Common.BRARIBEX;
 using System.Windows;
 
@@ -5,6 +6,9 @@ namespace PathRecorder
 {
     public partial class App : Application
     {
+        private const string TAG = "App";
+        private readonly LoggerAPI logger = new LoggerAPI(TAG);
+
         protected override void OnStartup(StartupEventArgs arg)
         {
             base.OnStartup(arg);
@@ -20,6 +24,15 @@ namespace PathRecorder
                 BRARIBEXEnableFirewall.Init();
             });
             
+        }
+
+        /// <summary>
+        /// Ends the logger's thread, so the process ends with its last window.
+        /// </summary>
+        protected override void OnExit(ExitEventArgs e)
+        {
+            logger.Exit();
+            base.OnExit(e);
         }
     }
 }

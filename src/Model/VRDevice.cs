@@ -1,9 +1,7 @@
 using HelixToolkit.Wpf;
 using PathRecorder.Common.BRARIBEX;
 using PathRecorder.Services.VisualizeConvert.Interface;
-using HelixToolkit;
 using PathRecorder.Common;
-using log = PathRecorder.Common.DebugTool;
 using System.Windows;
 using System.Windows.Media.Media3D;
 using System.Windows.Media;
@@ -148,6 +146,7 @@ namespace PathRecorder.Model
                         case VR_DEVICES.BS1:
                         case VR_DEVICES.BS2:
                         case VR_DEVICES.BS3:
+                        case VR_DEVICES.BASE_STATION4:
                             {
                                 this.mScale = new ScaleTransform3D();
                             }
@@ -194,6 +193,7 @@ namespace PathRecorder.Model
                 case VR_DEVICES.BS1:
                 case VR_DEVICES.BS2:
                 case VR_DEVICES.BS3:
+                case VR_DEVICES.BASE_STATION4:
                     {
                         // Base stations give the same Transform3DGroup instance to their area
                         // model, so the area always follows the station.
@@ -227,6 +227,9 @@ namespace PathRecorder.Model
                         case VR_DEVICES.TRACKER1:
                         case VR_DEVICES.TRACKER2:
                         case VR_DEVICES.TRACKER3:
+                        case VR_DEVICES.TRACKER4:
+                        case VR_DEVICES.TRACKER5:
+                        case VR_DEVICES.TRACKER6:
                             {
                                 this.mModel = BRARIBEX3DModelLoader.GetTrackerModel();
                             }
@@ -234,6 +237,7 @@ namespace PathRecorder.Model
                         case VR_DEVICES.BS1:
                         case VR_DEVICES.BS2:
                         case VR_DEVICES.BS3:
+                        case VR_DEVICES.BASE_STATION4:
                             {
                                 this.mModel = BRARIBEX3DModelLoader.GetBaseStationModel();
                             }
@@ -287,6 +291,7 @@ namespace PathRecorder.Model
                         case VR_DEVICES.BS1:
                         case VR_DEVICES.BS2:
                         case VR_DEVICES.BS3:
+                        case VR_DEVICES.BASE_STATION4:
                             {
                                 this.mRealTimePathModel.Color = (Color)Application.Current.Resources["Neutral_50"];
                             }
@@ -359,6 +364,7 @@ namespace PathRecorder.Model
                         case VR_DEVICES.BS1:
                         case VR_DEVICES.BS2:
                         case VR_DEVICES.BS3:
+                        case VR_DEVICES.BASE_STATION4:
                             {
                                 this.mBaseAreaModel = BRARIBEX3DModelLoader.GetBaseStationAreaModel();
                             }

@@ -1,4 +1,4 @@
-using PathRecorder.Models;
+using PathRecorder.Model;
 using PathRecorder.ViewModels;
 using System;
 using System.Windows;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using HelixToolkit;
 using HelixToolkit.Wpf;
 using PathRecorder.Common;
 using PathRecorder.Model;
@@ -51,8 +50,8 @@ namespace PathRecorder.ViewModels
         public Model3DGroup BS3AreaModel { get; set; }
         public Model3DGroup BS4AreaModel { get; set; }
         public VRDevice[] mVRdevice;
-        internal readonly int NumTrackers = BRARIBEX.BRARIBEXConstant.TRACKER_MAX;
-        internal readonly int NumBasestations = BRARIBEX.BRARIBEXConstant.BASESTATION_MAX;
+        internal readonly int NumTrackers = Common.BRARIBEX.BRARIBEXConstant.TRACKER_MAX;
+        internal readonly int NumBasestations = Common.BRARIBEX.BRARIBEXConstant.BASESTATION_MAX;
 
         public Visual3DViewModel()
         {

@@ -17,7 +17,7 @@ namespace PathRecorder.Model
         /// check.
         /// </summary>
         public Action<object, VR_DEVICES> EnableDevices;
-        public VR_DEVICES Devices;
+        public VR_DEVICES Devices { get; }
 
         public PortInfo(VR_DEVICES device)
         {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using System.Threading;
 using PathRecorder.Common;
 using PathRecorder.Common.BRARIBEX;
 using PathRecorder.Services;
@@ -29,17 +28,8 @@ namespace PathRecorder.Tests
         /// </summary>
         private string RecordAndExport(string fileName, out string[] frames)
         {
-            int port = TestEnv.FreePort();
             ServiceManager.DoDisconnectToMars();
-            using (new MarsStandIn(port))
-            {
-                Assert.True(ServiceManager.DoConnectToMars("127.0.0.1", port.ToString()));
-                ManualResetEventSlim done = new ManualResetEventSlim();
-                ServiceManager.DoDataRecordStart(() => done.Set());
-                Thread.Sleep(500);
-                ServiceManager.DoDataRecordStop();
-                Assert.True(done.Wait(5000));
-            }
+            ServiceManagerTests.RecordHalfASecond(TestEnv.FreePort());
             frames = File.ReadAllLines(ServiceManager.DoGetRawDataPath());
             return ServiceManager.DoFBXExport(exportDir, fileName, "10-20-30-00");
         }

@@ -74,8 +74,11 @@ namespace PathRecorder.Tests
             Assert.True(TestEnv.WaitUntil(() => ServiceManager.DoGetRealTimeStream() == "Failed", 5000));
         }
 
-        [Fact]
-        public void RecordWritesTextAndBinaryFilesThenRunsTheCompletion()
+        /// <summary>
+        /// Connects to a Mars stand-in on the port and records half a second, waiting for the
+        /// completion action.
+        /// </summary>
+        internal static void RecordHalfASecond(int port)
         {
             using (new MarsStandIn(port))
             {
@@ -86,6 +89,12 @@ namespace PathRecorder.Tests
                 ServiceManager.DoDataRecordStop();
                 Assert.True(done.Wait(5000));
             }
+        }
+
+        [Fact]
+        public void RecordWritesTextAndBinaryFilesThenRunsTheCompletion()
+        {
+            RecordHalfASecond(port);
 
             string txt = ServiceManager.DoGetRawDataPath();
             string[] lines = File.ReadAllLines(txt);

@@ -291,8 +291,12 @@ namespace PathRecorder.ViewModels
             }
         }
 
+        /// <summary>
+        /// The update dialog is a window of its own, so it goes with the entry window.
+        /// </summary>
         public void Close()
         {
+            updateDialog?.Close();
         }
 
         private async void CheckVersion()

@@ -59,6 +59,13 @@ namespace PathRecorder.Services.DataRecord
         {
             mClient = new UdpClient(0, marsEndPoint.AddressFamily);
             mClient.Client.ReceiveTimeout = BRARIBEXConstant.RETRY_DELAY;
+            if (OperatingSystem.IsWindows())
+            {
+                // Windows reports a start byte sent to a stopped Mars as a reset on the next
+                // receive, which would end each wait at once; the wait must run its full delay.
+                const int SIO_UDP_CONNRESET = -1744830452;
+                mClient.Client.IOControl(SIO_UDP_CONNRESET, new byte[] { 0 }, null);
+            }
             mIsRunning = true;
             mReceiveThread = new Thread(ReceiveLoop) { IsBackground = true, Name = TAG };
             mReceiveThread.Start();

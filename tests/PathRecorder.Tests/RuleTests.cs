@@ -141,28 +141,17 @@ namespace PathRecorder.Tests
         public void EulerToQuatComposesTheAxesInTheGivenOrder()
         {
             Assert.Equal(Math.PI, BRARIBEXRotation.DegreesToRadians(180), 12);
-            double h = Math.Sqrt(0.5);
-            Quaternion z = BRARIBEXRotation.EulerToQuat(new Vector3 { Z = Math.PI / 2 }, "ZYX");
-            Assert.Equal((0, 0, h, h), (z.I, z.J, Math.Round(z.K, 12), Math.Round(z.U, 12)), new RoundedComparer());
+            double h = Math.Round(Math.Sqrt(0.5), 9);
+            Assert.Equal((0, 0, h, h), Rounded(BRARIBEXRotation.EulerToQuat(new Vector3 { Z = Math.PI / 2 }, "ZYX")));
 
             Vector3 zx = new Vector3 { Z = Math.PI / 2, X = Math.PI / 2 };
-            Quaternion zyx = BRARIBEXRotation.EulerToQuat(zx, "ZYX");
-            Assert.Equal((0.5, 0.5, 0.5, 0.5), (zyx.I, zyx.J, zyx.K, zyx.U), new RoundedComparer());
-            Quaternion xyz = BRARIBEXRotation.EulerToQuat(zx, "XYZ");
-            Assert.Equal((0.5, -0.5, 0.5, 0.5), (xyz.I, xyz.J, xyz.K, xyz.U), new RoundedComparer());
+            Assert.Equal((0.5, 0.5, 0.5, 0.5), Rounded(BRARIBEXRotation.EulerToQuat(zx, "ZYX")));
+            Assert.Equal((0.5, -0.5, 0.5, 0.5), Rounded(BRARIBEXRotation.EulerToQuat(zx, "XYZ")));
         }
 
-        private class RoundedComparer : System.Collections.Generic.IEqualityComparer<(double, double, double, double)>
+        private static (double, double, double, double) Rounded(Quaternion q)
         {
-            public bool Equals((double, double, double, double) a, (double, double, double, double) b)
-            {
-                return Math.Abs(a.Item1 - b.Item1) + Math.Abs(a.Item2 - b.Item2) + Math.Abs(a.Item3 - b.Item3) + Math.Abs(a.Item4 - b.Item4) < 1e-9;
-            }
-
-            public int GetHashCode((double, double, double, double) obj)
-            {
-                return 0;
-            }
+            return (Math.Round(q.I, 9), Math.Round(q.J, 9), Math.Round(q.K, 9), Math.Round(q.U, 9));
         }
 
         [Fact]

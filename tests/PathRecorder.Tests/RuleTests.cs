@@ -46,20 +46,24 @@ namespace PathRecorder.Tests
             Assert.False(mars.UnPackMessage(packed.Take(5).ToArray(), out UnpackResult result));
             Assert.Equal(UnpackResult.UNEXPECTED_DATA_LENGTH, result);
 
-            byte[] newer = (byte[])packed.Clone();
-            newer[1] = 2;
-            Assert.False(mars.UnPackMessage(newer, out result));
+            Assert.False(mars.UnPackMessage(With(packed, 1, 2), out result));
             Assert.Equal(UnpackResult.UNSUPPORTED_VERSION, result);
 
-            byte[] badHeader = (byte[])packed.Clone();
-            badHeader[20] ^= 0xFF;
-            Assert.False(mars.UnPackMessage(badHeader, out result));
+            Assert.False(mars.UnPackMessage(With(packed, 20, (byte)~packed[20]), out result));
             Assert.Equal(UnpackResult.INCORRECT_HEADER_CHECKSUM, result);
 
-            byte[] badData = (byte[])packed.Clone();
-            badData[40] ^= 0xFF;
-            Assert.False(mars.UnPackMessage(badData, out result));
+            Assert.False(mars.UnPackMessage(With(packed, 40, (byte)~packed[40]), out result));
             Assert.Equal(UnpackResult.INCORRECT_DATA_CHECKSUM, result);
+        }
+
+        /// <summary>
+        /// A copy of data with one byte changed.
+        /// </summary>
+        private static byte[] With(byte[] data, int index, byte value)
+        {
+            byte[] copy = (byte[])data.Clone();
+            copy[index] = value;
+            return copy;
         }
 
         private static ToolMessage Reader(enDataType type, out byte[] header)
@@ -93,25 +97,15 @@ namespace PathRecorder.Tests
 
             Assert.False(reader.UnPackMessage(frame.Take(10).ToArray(), out UnpackResult result));
             Assert.Equal(UnpackResult.UNEXPECTED_DATA_LENGTH, result);
-            byte[] badMarker = (byte[])frame.Clone();
-            badMarker[0] = (byte)'X';
-            Assert.False(reader.UnPackMessage(badMarker, out result));
+            Assert.False(reader.UnPackMessage(With(frame, 0, (byte)'X'), out result));
             Assert.Equal(UnpackResult.INCORRECT_TOOL_MESSAGE_FORMAT, result);
-            byte[] badSum = (byte[])frame.Clone();
-            badSum[8] ^= 0xFF;
-            Assert.False(reader.UnPackMessage(badSum, out result));
+            Assert.False(reader.UnPackMessage(With(frame, 8, (byte)~frame[8]), out result));
             Assert.Equal(UnpackResult.INCORRECT_TOOL_MESSAGE_CHECKSUM, result);
-            byte[] badPayload = (byte[])frame.Clone();
-            badPayload[19 + 40] ^= 0xFF;
-            Assert.False(reader.UnPackMessage(badPayload, out result));
+            Assert.False(reader.UnPackMessage(With(frame, 19 + 40, (byte)~frame[19 + 40]), out result));
             Assert.Equal(UnpackResult.INCORRECT_DATA_CHECKSUM, result);
 
-            byte[] newerHeader = (byte[])header.Clone();
-            newerHeader[11] = 2;
-            Assert.False(new ToolMessage().UnPackToolHeader(newerHeader, out _));
-            byte[] badHeaderSum = (byte[])header.Clone();
-            badHeaderSum[17] ^= 0xFF;
-            Assert.False(new ToolMessage().UnPackToolHeader(badHeaderSum, out _));
+            Assert.False(new ToolMessage().UnPackToolHeader(With(header, 11, 2), out _));
+            Assert.False(new ToolMessage().UnPackToolHeader(With(header, 17, (byte)~header[17]), out _));
         }
 
         [Fact]

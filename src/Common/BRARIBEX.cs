@@ -170,10 +170,15 @@ namespace PathRecorder.Common
                 return this;
 
             // Translation (x, y, z) becomes (z, −x, y), so (1, 2, 3) becomes (3, −1, 2). The
-            // quaternion becomes (−Rz, Rx, −Ry, Rw).
+            // quaternion becomes (−Rz, Rx, −Ry, Rw). Status, raw values and lens data are kept.
             return new Pose(this.Tz, -this.Tx, this.Ty
                     , -1 * this.Rz, 1 * this.Rx, -1 * this.Ry, 1 * this.Rw, this.serial, this.timestamp, this.PortId)
-            { coordinate = COORDINATE.LEFT };
+            {
+                coordinate = COORDINATE.LEFT, status = this.status,
+                Tx_raw = this.Tx_raw, Ty_raw = this.Ty_raw, Tz_raw = this.Tz_raw,
+                Rx_raw = this.Rx_raw, Ry_raw = this.Ry_raw, Rz_raw = this.Rz_raw, Rw_raw = this.Rw_raw,
+                bFocus = this.bFocus, Focus = this.Focus, bZoom = this.bZoom, Zoom = this.Zoom, bIris = this.bIris, Iris = this.Iris
+            };
         }
 
         public void SetLenData(bool bFocus, int Focus, bool bZoom, int Zoom, bool bIris, int Iris)

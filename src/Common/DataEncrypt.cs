@@ -119,9 +119,9 @@ public abstract class DataEncrypt
     }
     public int Unpack_be16(byte[] InData, int startIndex)
     {
-        // The guard uses >=, so a value whose last byte is the final byte of the buffer is also
-        // rejected and returns int.MinValue.
-        if ((startIndex + INT_BE16) >= InData.Length)
+        // A value whose last byte is the final byte of the buffer is read; one that would pass
+        // the end returns int.MinValue.
+        if ((startIndex + INT_BE16) > InData.Length)
         {
             return int.MinValue;
         }
@@ -130,7 +130,7 @@ public abstract class DataEncrypt
     }
     public int Unpack_be24(byte[] InData, int startIndex)
     {
-        if ((startIndex + INT_BE24) >= InData.Length)
+        if ((startIndex + INT_BE24) > InData.Length)
         {
             return int.MinValue;
         }
@@ -164,7 +164,7 @@ public abstract class DataEncrypt
     /// is enough or not.</remarks>
     public float Unpack_float(byte[] InData, int startIndex)
     {
-        if ((startIndex + FLOAT_BYTES) >= InData.Length)
+        if ((startIndex + FLOAT_BYTES) > InData.Length)
         {
             return float.MinValue;
         }
@@ -182,7 +182,7 @@ public abstract class DataEncrypt
     /// is enough or not.</remarks>
     public double Unpack_double(byte[] InData, int startIndex)
     {
-        if ((startIndex + DOUBLE_BYTES) >= InData.Length)
+        if ((startIndex + DOUBLE_BYTES) > InData.Length)
         {
             return double.MinValue;
         }
@@ -198,7 +198,7 @@ public abstract class DataEncrypt
     /// is enough or not.</remarks>
     public DateTime Unpack_datetime(byte[] InData, int startIndex)
     {
-        if ((startIndex + DATETIME_BYTES) >= InData.Length)
+        if ((startIndex + DATETIME_BYTES) > InData.Length)
         {
             return DateTime.MinValue;
         }
@@ -233,7 +233,7 @@ public abstract class DataEncrypt
     {
         // ASCII decoding turns any byte above 0x7F into '?'. Zero padding stays in the string as
         // '\0' characters.
-        if ((startIndex + count) >= InData.Length)
+        if ((startIndex + count) > InData.Length)
         {
             return "";
         }

@@ -175,8 +175,8 @@ namespace PathRecorder.Common
                 OutData = OutData & 0xFFFFFF;
             }
 
-            // Six fraction bits: 00 00 40 = 1. The signed range is ±2^23 / 64 = ±131072, the
-            // bounds used by SetX, SetY and SetZ.
+            // Six fraction bits: 00 00 40 = 1. The signed range is −2^23 / 64 = −131072 up to, but
+            // not including, 131072: the bounds used by SetX, SetY and SetZ.
             return (double)OutData / 64;
         }
 
@@ -328,7 +328,7 @@ namespace PathRecorder.Common
 
         public void SetX(double X)
         {
-            if (X > 131072 || X < -131072)
+            if (X >= 131072 || X < -131072)
                 return;
 
             this.X = X;
@@ -341,7 +341,7 @@ namespace PathRecorder.Common
 
         public void SetY(double Y)
         {
-            if (Y > 131072 || Y < -131072)
+            if (Y >= 131072 || Y < -131072)
                 return;
 
             this.Y = Y;
@@ -354,7 +354,7 @@ namespace PathRecorder.Common
 
         public void SetZ(double Z)
         {
-            if (Z > 131072 || Z < -131072)
+            if (Z >= 131072 || Z < -131072)
                 return;
 
             this.Z = Z;
@@ -367,7 +367,7 @@ namespace PathRecorder.Common
 
         public void SetZoom(int Zoom)
         {
-            if (Zoom > MAX_24BIT || Zoom < 0)
+            if (Zoom >= MAX_24BIT || Zoom < 0)
                 return;
 
             this.Zoom = Zoom;
@@ -380,7 +380,7 @@ namespace PathRecorder.Common
 
         public void SetFocus(int Focus)
         {
-            if (Focus > MAX_24BIT || Focus < 0)
+            if (Focus >= MAX_24BIT || Focus < 0)
                 return;
 
             this.Focus = Focus;

@@ -142,11 +142,12 @@ namespace PathRecorder.Common
                 logName + "*", SearchOption.TopDirectoryOnly);
             
             WriteLine(LoggerLevel.LOG.ToString(),TAG,"Num of files: " + logFiles.Length);
-            // With N matching files where N ≥ LOG_MAX_COUNT, the first N − LOG_MAX_COUNT files
-            // returned by GetFiles are deleted.
+            // With N matching files where N ≥ LOG_MAX_COUNT, the oldest N − LOG_MAX_COUNT + 1 files
+            // are deleted, so the new file keeps the count at LOG_MAX_COUNT.
             if (logFiles.Length >= Sc.LOG_MAX_COUNT)
             {
-                int deleteLogCount = logFiles.Length - Sc.LOG_MAX_COUNT;
+                Array.Sort(logFiles);
+                int deleteLogCount = logFiles.Length - Sc.LOG_MAX_COUNT + 1;
                 WriteLine(LoggerLevel.LOG.ToString(), TAG, "deleteLogCount: " + deleteLogCount);
 
                 foreach (string file in logFiles)
@@ -204,10 +205,9 @@ namespace PathRecorder.Common
                         }
                         catch (Exception e)
                         {
-                            // The error is queued as a new line, and the failed line is not
-                            // retried.
-                            WriteLine(LoggerLevel.LOG.ToString(), TAG
-                                , "failed to write log " + e.HResult);
+                            // The error goes to Trace only, since a queued line would fail the
+                            // same way; the failed line is not retried.
+                            Trace.WriteLine("failed to write log " + e.HResult);
                         }
                     }
                     else if (isUpdateLogger)
@@ -237,6 +237,8 @@ namespace PathRecorder.Common
                 {
                     return;
                 }
+                // A drain that ended with nobody waiting left the event signalled.
+                flushHandle.Reset();
                 isUpdateLogger = true;
                 waitHandle.Set();
 
@@ -264,6 +266,8 @@ namespace PathRecorder.Common
 
                 WriteLine(LoggerLevel.LOG.ToString(), TAG, "Close Log");
                 isThreadExit = true;
+                // Wakes the loop, which otherwise sleeps up to LOG_WAIT_TIMEOUT before it sees the flag.
+                waitHandle.Set();
                 if (logThread != null && logThread.IsAlive)
                 {
                     logThread.Join();

@@ -20,7 +20,7 @@ class ToolMessage : DataEncrypt
     protected const string BRARIBEX_HEADER = "brariBex";
     protected const string DATA_START_MARKER = "MARS";
 
-    protected const int TOOL_HEADER_SIZE_VER1 = 16;
+    protected const int TOOL_HEADER_SIZE_VER1 = 21;
     protected const int TOOL_MESSAGE_FIXED_SIZE_VER1 = 18;
 
     protected const int TOOL_HEADER_CHECKSUM_SIZE = 1;
@@ -236,7 +236,7 @@ class ToolMessage : DataEncrypt
             Pack_string(BRARIBEX_HEADER).CopyTo(HeaderData, start_index);
             start_index += BRARIBEX_HEADER.Length;
 
-            // This counts the bytes after the marker and size field: 17 - 8 - 2 = 7.
+            // This counts the bytes after the marker and size field: 22 - 8 - 2 = 12.
             int remain_bytes = TOOL_HEADER_SIZE_VER1 + 1 - BRARIBEX_HEADER.Length - INT_BE16;
             Pack_be16(remain_bytes).CopyTo(HeaderData, start_index);
             start_index += INT_BE16;

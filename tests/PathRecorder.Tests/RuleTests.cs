@@ -1,12 +1,18 @@
 using System;
+using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Abacus.DoublePrecision;
 using PathRecorder.Common;
 using PathRecorder.Common.BRARIBEX;
 using PathRecorder.Services.DataRecord;
 using Xunit;
 using static PathRecorder.Services.DataRecord.DataEncrypt;
+using MarsMessage = PathRecorder.Services.DataRecord.MarsMessage;
+using ToolMessage = PathRecorder.Services.DataRecord.ToolMessage;
 
 namespace PathRecorder.Tests
 {
@@ -106,6 +112,43 @@ namespace PathRecorder.Tests
 
             Assert.False(new ToolMessage().UnPackToolHeader(With(header, 11, 2), out _));
             Assert.False(new ToolMessage().UnPackToolHeader(With(header, 17, (byte)~header[17]), out _));
+
+            PathRecorder.Common.ToolMessage commonWriter = new PathRecorder.Common.ToolMessage();
+            commonWriter.SetDataType(enDataType.ToolCalibration);
+            commonWriter.SetFrameRate(59.94f);
+            PathRecorder.Common.ToolMessage commonReader = new PathRecorder.Common.ToolMessage();
+            Assert.True(commonReader.UnPackToolHeader(commonWriter.PackToolHeader(), out string commonMsg), commonMsg);
+            Assert.Equal((enDataType.ToolCalibration, 59.94f), (commonReader.GetDataType(), commonReader.GetFrameRate()));
+        }
+
+        [Fact]
+        public void UnpackReadsAFieldThatEndsOnTheLastByteAndRejectsOneThatPassesIt()
+        {
+            DateTime time = new DateTime(2026, 1, 2, 3, 4, 5);
+            byte[] be24 = { 1, 0, 2 };
+            byte[] single = BitConverter.GetBytes(2.5f);
+            byte[] real = BitConverter.GetBytes(-7.25);
+            byte[] ticks = BitConverter.GetBytes(time.Ticks);
+            byte[] text = "Mars"u8.ToArray();
+            MarsMessage services = new MarsMessage();
+            Assert.Equal((0x010002, 2.5f, -7.25, time, "Mars"), (services.Unpack_be24(be24, 0), services.Unpack_float(single, 0),
+                services.Unpack_double(real, 0), services.Unpack_datetime(ticks, 0), services.Unpack_string(text, 0, 4)));
+            Assert.Equal((2, int.MinValue, ""), (services.Unpack_be16(be24, 1), services.Unpack_be16(be24, 2), services.Unpack_string(text, 1, 4)));
+            PathRecorder.Common.MarsMessage common = new PathRecorder.Common.MarsMessage();
+            Assert.Equal((0x010002, 2.5f, -7.25, time, "Mars"), (common.Unpack_be24(be24, 0), common.Unpack_float(single, 0),
+                common.Unpack_double(real, 0), common.Unpack_datetime(ticks, 0), common.Unpack_string(text, 0, 4)));
+            Assert.Equal((2, int.MinValue, ""), (common.Unpack_be16(be24, 1), common.Unpack_be16(be24, 2), common.Unpack_string(text, 1, 4)));
+        }
+
+        [Fact]
+        public void ToLeftCoordinateKeepsStatusRawValuesAndLensData()
+        {
+            Pose right = new Pose(1, 2, 3, 0, 0, 0, 1) { status = 2, Tx_raw = 4, Rw_raw = 0.5 };
+            right.SetLenData(true, 10, true, 20, true, 30);
+            Pose left = right.ToLeftCoordinate();
+            Assert.Equal((3.0, -1.0, 2.0, Pose.COORDINATE.LEFT), (left.Tx, left.Ty, left.Tz, left.coordinate));
+            Assert.Equal((2, 4.0, 0.5, true, 10, true, 20, true, 30),
+                (left.status, left.Tx_raw, left.Rw_raw, left.bFocus, left.Focus, left.bZoom, left.Zoom, left.bIris, left.Iris));
         }
 
         [Fact]
@@ -168,14 +211,41 @@ namespace PathRecorder.Tests
         }
 
         [Fact]
+        public async Task RunProcessReadsAChildThatFillsStandardErrorBeforeClosingStandardOutput()
+        {
+            Task<ArrayList> run = Task.Run(() => BRARIBEXCommonFunc.RunProcess("sh", "-c \"head -c 200000 /dev/zero >&2; echo done\""));
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(10000)));
+            ArrayList output = await run;
+            Assert.Equal(("done\n", 200000), ((string)output[0], ((string)output[1]).Length));
+        }
+
+        [Fact]
         public void LoggerWritesItsLinesToTheLogFile()
         {
             LoggerAPI logger = new LoggerAPI("RuleTests");
             string text = "logged " + Guid.NewGuid();
             logger.WriteLine(LoggerLevel.ERROR, text);
             logger.Flush();
-            Assert.True(TestEnv.WaitUntil(() => Directory.GetFiles(BRARIBEXConstant.LOG_PATH, BRARIBEXConstant.LOG_NAME + "_*.txt")
-                .Any(f => File.ReadAllText(f).Contains("| ERROR | RuleTests | " + text)), 5000));
+            Assert.True(TestEnv.WaitUntil(() => LogText().Contains("| ERROR | RuleTests | " + text), 5000));
+
+            // A timer-triggered drain ends with nobody waiting; Exit must still write every queued line.
+            Thread.Sleep(BRARIBEXConstant.LOG_FLUSH_LOG_LIMIT);
+            logger.WriteLine(LoggerLevel.ERROR, "timer " + text);
+            Assert.True(TestEnv.WaitUntil(() => LogText().Contains("timer " + text), 5000));
+            Thread.Sleep(100);
+            for (int i = 0; i < 100; i++)
+            {
+                logger.WriteLine(LoggerLevel.ERROR, $"line {i} " + text);
+            }
+            Stopwatch exit = Stopwatch.StartNew();
+            logger.Exit();
+            Assert.True(exit.ElapsedMilliseconds < 10000);
+            Assert.Contains("line 99 " + text, LogText());
+        }
+
+        private static string LogText()
+        {
+            return string.Concat(Directory.GetFiles(BRARIBEXConstant.LOG_PATH, BRARIBEXConstant.LOG_NAME + "_*.txt").Select(File.ReadAllText));
         }
     }
 }

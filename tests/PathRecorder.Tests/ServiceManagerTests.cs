@@ -10,6 +10,7 @@ using PathRecorder.Common.BRARIBEX;
 using PathRecorder.Services;
 using PathRecorder.Services.DataRecord;
 using Xunit;
+using ToolMessage = PathRecorder.Services.DataRecord.ToolMessage;
 
 namespace PathRecorder.Tests
 {

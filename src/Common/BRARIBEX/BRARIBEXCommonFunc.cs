@@ -178,8 +178,8 @@ namespace PathRecorder.Common.BRARIBEX
         }
 
         /// <summary>
-        /// Returns [stdout, stderr] as two strings. stdout is read to the end before stderr, so a
-        /// child that fills the stderr pipe first can block both sides.
+        /// Returns [stdout, stderr] as two strings. stderr is read on its own task while stdout is
+        /// read, so neither pipe can fill up and stall the child.
         /// </summary>
         public static ArrayList RunProcess(string executeFile, string arguments)
         {
@@ -202,8 +202,9 @@ namespace PathRecorder.Common.BRARIBEX
             String error = "";
             try
             {
+                Task<string> errorTask = process.StandardError.ReadToEndAsync();
                 output = process.StandardOutput.ReadToEnd();
-                error = process.StandardError.ReadToEnd();
+                error = errorTask.Result;
             }
             catch (Exception e)
             {

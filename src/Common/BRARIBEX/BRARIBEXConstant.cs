@@ -74,10 +74,9 @@ namespace PathRecorder.Common.BRARIBEX
         public static string UPDATE_MSI_URL = @"http://www.pathrecorder-updates.example/mars/pathrecorder";
         public static string UPDATE_MSI_PATH = Path.Combine(APP_OUTPUT_PATH, UPDATE_ROOT, "PathRecorderInstaller");
         /// <summary>
-        /// Resolved from the current directory when the class first loads, not from the exe folder,
-        /// unlike the firewall path below.
+        /// Resolved from the exe folder, like the firewall path below.
         /// </summary>
-        public static string UPDATE_INSTALL_BATCH_PATH = Path.Combine(Directory.GetCurrentDirectory(), "Script", "install.bat");
+        public static string UPDATE_INSTALL_BATCH_PATH = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Script", "install.bat");
 
         //Firewall
         public static string FIREWALL_PROG_EXE_PATH = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"PathRecorder.exe");

@@ -90,9 +90,9 @@ namespace PathRecorder.Services.DataRecord
 
 		public int Unpack_be16(byte[] InData, int startIndex)
 		{
-			// The bound check is one byte stricter than needed, so a value ending on the last byte
-			// of the array reads as int.MinValue.
-			if (startIndex + 2 >= InData.Length)
+			// A value ending on the last byte of the array is read; one that would pass the end
+			// reads as int.MinValue.
+			if (startIndex + 2 > InData.Length)
 			{
 				return int.MinValue;
 			}
@@ -103,7 +103,7 @@ namespace PathRecorder.Services.DataRecord
 
 		public int Unpack_be24(byte[] InData, int startIndex)
 		{
-			if (startIndex + 3 >= InData.Length)
+			if (startIndex + 3 > InData.Length)
 			{
 				return int.MinValue;
 			}
@@ -149,7 +149,7 @@ namespace PathRecorder.Services.DataRecord
 
 		public float Unpack_float(byte[] InData, int startIndex)
 		{
-			if (startIndex + 4 >= InData.Length)
+			if (startIndex + 4 > InData.Length)
 			{
 				return float.MinValue;
 			}
@@ -165,7 +165,7 @@ namespace PathRecorder.Services.DataRecord
 
 		public double Unpack_double(byte[] InData, int startIndex)
 		{
-			if (startIndex + 8 >= InData.Length)
+			if (startIndex + 8 > InData.Length)
 			{
 				return double.MinValue;
 			}
@@ -179,7 +179,7 @@ namespace PathRecorder.Services.DataRecord
 
 		public DateTime Unpack_datetime(byte[] InData, int startIndex)
 		{
-			if (startIndex + 8 >= InData.Length)
+			if (startIndex + 8 > InData.Length)
 			{
 				return DateTime.MinValue;
 			}
@@ -209,8 +209,8 @@ namespace PathRecorder.Services.DataRecord
 
 		public string Unpack_string(byte[] InData, int startIndex, int count)
 		{
-			// Returns an empty string when the field would reach or pass the array end.
-			if (startIndex + count >= InData.Length)
+			// Returns an empty string when the field would pass the array end.
+			if (startIndex + count > InData.Length)
 			{
 				return "";
 			}

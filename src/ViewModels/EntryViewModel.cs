@@ -342,8 +342,10 @@ namespace PathRecorder.ViewModels
                 float fileSize = 0;
                 using (WebClient wc = new WebClient())
                 {
-                    wc.OpenRead(BRARIBEXConstant.UPDATE_MSI_URL);
-                    fileSize = Convert.ToInt64(wc.ResponseHeaders["Content-Length"]) / (float)(Math.Pow(1024, 2));
+                    using (wc.OpenRead(BRARIBEXConstant.UPDATE_MSI_URL))
+                    {
+                        fileSize = Convert.ToInt64(wc.ResponseHeaders["Content-Length"]) / (float)(Math.Pow(1024, 2));
+                    }
                 }
                 return fileSize;
             }
@@ -419,10 +421,11 @@ namespace PathRecorder.ViewModels
                     proc.StartInfo.FileName = path;
                     proc.StartInfo.Arguments = $"\"{Path.GetDirectoryName(args)}\" \"{Path.GetFileName(args)}\"";
                     proc.StartInfo.WorkingDirectory = Path.GetDirectoryName(path);
-                    proc.StartInfo.UseShellExecute = false;
+                    // Shell execute, so the RunAs verb raises the script's rights; nothing is redirected.
+                    proc.StartInfo.UseShellExecute = true;
                     proc.StartInfo.CreateNoWindow = true;
-                    proc.StartInfo.RedirectStandardInput = true;
-                    proc.StartInfo.RedirectStandardOutput = true;
+                    proc.StartInfo.RedirectStandardInput = false;
+                    proc.StartInfo.RedirectStandardOutput = false;
                     proc.StartInfo.Verb = "RunAs";
                     logger.WriteLine(LoggerLevel.LOG, $"Executing {path} {proc.StartInfo.Arguments}");
                     proc.Start();

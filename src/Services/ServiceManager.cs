@@ -94,8 +94,8 @@ namespace PathRecorder.Services
 
         public static bool GetMarsConnectStatus()
         {
-            // Throws if called before a successful connect, because recorder is null then.
-            return recorder.GetInitState();
+            // Not connected while there is no recorder, before a connect or after a failed one.
+            return recorder != null && recorder.GetInitState();
         }
 
         /*
@@ -196,10 +196,14 @@ namespace PathRecorder.Services
                 logger.WriteLine(LoggerLevel.LOG, "Convert " + inputRawPath + " to " + dataSavePath);
                 // The final file is overwritten if it exists. The temp FBX and the raw recording
                 // are deleted only after the copy succeeds, so on an exception they stay on disk.
-                File.Copy(tempPath, dataSavePath, true);
+                // A temp file that is already the final file is neither copied nor removed.
+                if (!string.Equals(Path.GetFullPath(tempPath), Path.GetFullPath(dataSavePath), StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Copy(tempPath, dataSavePath, true);
 
-                //Remove temp fbx
-                File.Delete(tempPath);
+                    //Remove temp fbx
+                    File.Delete(tempPath);
+                }
                 //remove raw
                 File.Delete(inputRawPath);
 
@@ -246,7 +250,9 @@ namespace PathRecorder.Services
                 logger.WriteLine(LoggerLevel.LOG,
                     "RunProcess, FileName: " + importerExePath + ", Arguments: " + fbxArguments);
 
-                // Run FBX importer.
+                // Run FBX importer, with no output left from an earlier import of the same name.
+                File.Delete(outRawFile);
+                cancellationTokenSource?.Dispose();
                 cancellationTokenSource = new CancellationTokenSource();
                 Task<bool> task = BRARIBEXCommonFunc.RunProcess(importerExePath, fbxArguments, cancellationTokenSource.Token);
                 // Reading task.Result blocks until the importer process ends or is cancelled.
@@ -255,8 +261,7 @@ namespace PathRecorder.Services
                 // Remove temporary FBX exe input file.
                 File.Delete(tempInputFBXPath);
 
-                // Success is judged by whether the output file exists. A leftover file from an
-                // earlier import with the same name also counts as success.
+                // Success is judged by whether the output file exists.
                 return File.Exists(outRawFile) ? outRawFile : "";
             }
             catch (Exception ex)

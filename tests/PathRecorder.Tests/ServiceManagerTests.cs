@@ -48,10 +48,12 @@ namespace PathRecorder.Tests
             Stopwatch sw = Stopwatch.StartNew();
             Assert.False(ServiceManager.DoConnectToMars("127.0.0.1", port.ToString()));
             Assert.True(sw.ElapsedMilliseconds < 15000);
+            Assert.False(ServiceManager.GetMarsConnectStatus());
 
             using (new MarsStandIn(port))
             {
                 Assert.True(ServiceManager.DoConnectToMars("127.0.0.1", port.ToString()));
+                Assert.True(ServiceManager.GetMarsConnectStatus());
             }
         }
 

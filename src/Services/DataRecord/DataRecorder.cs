@@ -275,6 +275,8 @@ namespace PathRecorder.Services.DataRecord
                     BinaryWriter bw = new BinaryWriter(fs);
 
                     var toolMessage = new ToolMessage();
+                    // Its own MarsMessage, since the UDP callback unpacks into marsMessage meanwhile.
+                    var frameMessage = new MarsMessage(0, 0, 0, 0);
                     bool isFristFrame = true;
                     while (true)
                     {
@@ -292,12 +294,12 @@ namespace PathRecorder.Services.DataRecord
                                 // packet that unpacks; packets that fail before that are dropped.
                                 if(isFristFrame == true)
                                 {
-                                    if (marsMessage.UnPackMessage(binaryData.data, out var unpackResult) == false)
+                                    if (frameMessage.UnPackMessage(binaryData.data, out var unpackResult) == false)
                                     {
                                         logger.WriteLine(LOG, $"Failed to unpack message from mars with error : {unpackResult}");
                                         continue;
                                     }
-                                    var sample = marsMessage.GetTrackerData();
+                                    var sample = frameMessage.GetTrackerData();
 
 
                                     toolMessage.SetDataType(enDataType.Calibration);

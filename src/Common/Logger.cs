@@ -226,19 +226,20 @@ namespace PathRecorder.Common
         }
 
         /// <summary>
-        /// Requests a drain and waits up to LOG_FLUSH_WAIT_TIMEOUT for it to finish. Returns at
-        /// once if a drain is already running.
+        /// Requests a drain and waits up to LOG_FLUSH_WAIT_TIMEOUT for it to finish. If a drain is
+        /// already running, waits for that one instead.
         /// </summary>
         public void Flush()
         {
             lock (loggerLock)
             {
-                if (isUpdateLogger)
-                {
-                    return;
-                }
                 // A drain that ended with nobody waiting left the event signalled.
                 flushHandle.Reset();
+                if (isUpdateLogger)
+                {
+                    flushHandle.WaitOne(Sc.LOG_FLUSH_WAIT_TIMEOUT);
+                    return;
+                }
                 isUpdateLogger = true;
                 waitHandle.Set();
 

@@ -51,104 +51,103 @@ namespace PathRecorder.Services.DataRecord
 
 		private TrackerData mTrackerData;
 
-		private LoggerAPI logger = new LoggerAPI("MarsMessage");
+		private LoggerAPI logger = new LoggerAPI(TAG);
 
 		public MarsMessage(int versionMajor = 0, int versionMinor = 0, int versionBuild = 0, int versionRevision = 0)
 		{
-			MessageData = new byte[32];
+			MessageData = new byte[MESSAGE_HEADER_SIZE];
 			mTrackerData = new TrackerData(versionMajor, versionMinor, versionBuild, versionRevision);
 		}
 
 		public override byte[] PackMessage()
 		{
-			int num;
+			int messageLength;
 			if (mTrackerData.trackers.Count > 0)
 			{
 				// Example: 2 trackers give 32 + 182 + 1 = 215 bytes; with no trackers there is no
 				// data checksum byte.
-				num = 32 + mTrackerData.trackers.Count * 91 + 1;
+				messageLength = MESSAGE_HEADER_SIZE + mTrackerData.trackers.Count * EACH_DEVICE_INFO_SIZE_VER1 + DATA_CHECKSUM_SIZE;
 			}
 			else
 			{
-				num = 32;
+				messageLength = MESSAGE_HEADER_SIZE;
 			}
-			if (MessageData.Length != num)
+			if (MessageData.Length != messageLength)
 			{
-				MessageData = new byte[num];
+				MessageData = new byte[messageLength];
 			}
 			// Zeroing leaves unused serial bytes as 0 and keeps stale bytes from a previous pack
 			// out of the buffer.
 			Array.Clear(MessageData, 0, MessageData.Length);
-			int num2 = 0;
+			int startIndex = 0;
 			try
 			{
-				Version version = MARS_MSG_FORMAT_VER;
-				Pack_be8(version.Major).CopyTo(MessageData, num2++);
-				Pack_be8(version.Minor).CopyTo(MessageData, num2++);
-				Pack_be16(version.Build).CopyTo(MessageData, num2);
-				num2 += 2;
-				Pack_be16(version.Revision).CopyTo(MessageData, num2);
-				num2 += 2;
-				Pack_be8(mTrackerData.VersionMajor).CopyTo(MessageData, num2++);
-				Pack_be8(mTrackerData.VersionMinor).CopyTo(MessageData, num2++);
-				Pack_be16(mTrackerData.VersionBuild).CopyTo(MessageData, num2);
-				num2 += 2;
-				Pack_be16(mTrackerData.VersionRevision).CopyTo(MessageData, num2);
-				num2 += 2;
-				Pack_be8(mTrackerData.function).CopyTo(MessageData, num2++);
-				Pack_double(mTrackerData.timing.ts).CopyTo(MessageData, num2);
-				num2 += 8;
-				Pack_be8(mTrackerData.timing.fr.denominator).CopyTo(MessageData, num2++);
-				Pack_float((float)mTrackerData.timing.fr.numerator).CopyTo(MessageData, num2);
-				num2 += 4;
-				Pack_be8(mTrackerData.timing.tc.hh).CopyTo(MessageData, num2++);
-				Pack_be8(mTrackerData.timing.tc.mm).CopyTo(MessageData, num2++);
-				Pack_be8(mTrackerData.timing.tc.ss).CopyTo(MessageData, num2++);
-				Pack_be8(mTrackerData.timing.tc.frame).CopyTo(MessageData, num2++);
+				Pack_be8(MARS_MSG_FORMAT_VER.Major).CopyTo(MessageData, startIndex++);
+				Pack_be8(MARS_MSG_FORMAT_VER.Minor).CopyTo(MessageData, startIndex++);
+				Pack_be16(MARS_MSG_FORMAT_VER.Build).CopyTo(MessageData, startIndex);
+				startIndex += INT_BE16;
+				Pack_be16(MARS_MSG_FORMAT_VER.Revision).CopyTo(MessageData, startIndex);
+				startIndex += INT_BE16;
+				Pack_be8(mTrackerData.VersionMajor).CopyTo(MessageData, startIndex++);
+				Pack_be8(mTrackerData.VersionMinor).CopyTo(MessageData, startIndex++);
+				Pack_be16(mTrackerData.VersionBuild).CopyTo(MessageData, startIndex);
+				startIndex += INT_BE16;
+				Pack_be16(mTrackerData.VersionRevision).CopyTo(MessageData, startIndex);
+				startIndex += INT_BE16;
+				Pack_be8(mTrackerData.function).CopyTo(MessageData, startIndex++);
+				Pack_double(mTrackerData.timing.ts).CopyTo(MessageData, startIndex);
+				startIndex += DOUBLE_BYTES;
+				Pack_be8(mTrackerData.timing.fr.denominator).CopyTo(MessageData, startIndex++);
+				Pack_float((float)mTrackerData.timing.fr.numerator).CopyTo(MessageData, startIndex);
+				startIndex += FLOAT_BYTES;
+				Pack_be8(mTrackerData.timing.tc.hh).CopyTo(MessageData, startIndex++);
+				Pack_be8(mTrackerData.timing.tc.mm).CopyTo(MessageData, startIndex++);
+				Pack_be8(mTrackerData.timing.tc.ss).CopyTo(MessageData, startIndex++);
+				Pack_be8(mTrackerData.timing.tc.frame).CopyTo(MessageData, startIndex++);
 				// The count is written as one byte, so more than 255 trackers wraps and breaks the
 				// length checks on unpack.
-				Pack_be8(mTrackerData.trackers.Count).CopyTo(MessageData, num2++);
-				MessageData[num2++] = CalculateCheckSum(MessageData, 0, 31);
+				Pack_be8(mTrackerData.trackers.Count).CopyTo(MessageData, startIndex++);
+				MessageData[startIndex++] = CalculateCheckSum(MessageData, CHECKSUM_BASE, MESSAGE_HEADER_VER1);
 				if (mTrackerData.trackers.Count > 0)
 				{
 					for (int i = 0; i < mTrackerData.trackers.Count; i++)
 					{
-						Pack_datetime(mTrackerData.trackers[i].timestamp).CopyTo(MessageData, num2);
-						num2 += 8;
+						Pack_datetime(mTrackerData.trackers[i].timestamp).CopyTo(MessageData, startIndex);
+						startIndex += DATETIME_BYTES;
 						// A serial longer than 12 bytes overflows into the next fields or throws;
 						// a shorter one leaves zero padding.
-						Pack_string(mTrackerData.trackers[i].serial).CopyTo(MessageData, num2);
-						num2 += 12;
-						Pack_be8(mTrackerData.trackers[i].status).CopyTo(MessageData, num2++);
-						Pack_double(mTrackerData.trackers[i].Tx).CopyTo(MessageData, num2);
-						num2 += 8;
-						Pack_double(mTrackerData.trackers[i].Ty).CopyTo(MessageData, num2);
-						num2 += 8;
-						Pack_double(mTrackerData.trackers[i].Tz).CopyTo(MessageData, num2);
-						num2 += 8;
-						Pack_double(mTrackerData.trackers[i].Rx).CopyTo(MessageData, num2);
-						num2 += 8;
-						Pack_double(mTrackerData.trackers[i].Ry).CopyTo(MessageData, num2);
-						num2 += 8;
-						Pack_double(mTrackerData.trackers[i].Rz).CopyTo(MessageData, num2);
-						num2 += 8;
-						Pack_double(mTrackerData.trackers[i].Rw).CopyTo(MessageData, num2);
-						num2 += 8;
-						Pack_be8((int)mTrackerData.trackers[i].coordinate).CopyTo(MessageData, num2++);
-						Pack_bool(mTrackerData.trackers[i].bFocus).CopyTo(MessageData, num2++);
-						Pack_be24(mTrackerData.trackers[i].Focus).CopyTo(MessageData, num2);
-						num2 += 3;
-						Pack_bool(mTrackerData.trackers[i].bZoom).CopyTo(MessageData, num2++);
-						Pack_be24(mTrackerData.trackers[i].Zoom).CopyTo(MessageData, num2);
-						num2 += 3;
-						Pack_bool(mTrackerData.trackers[i].bIris).CopyTo(MessageData, num2++);
-						Pack_be24(mTrackerData.trackers[i].Iris).CopyTo(MessageData, num2);
-						num2 += 3;
-						Pack_be8((int)mTrackerData.trackers[i].PortId).CopyTo(MessageData, num2++);
+						Pack_string(mTrackerData.trackers[i].serial).CopyTo(MessageData, startIndex);
+						startIndex += SERIAL_NUMBER_BYTES;
+						Pack_be8(mTrackerData.trackers[i].status).CopyTo(MessageData, startIndex++);
+						Pack_double(mTrackerData.trackers[i].Tx).CopyTo(MessageData, startIndex);
+						startIndex += DOUBLE_BYTES;
+						Pack_double(mTrackerData.trackers[i].Ty).CopyTo(MessageData, startIndex);
+						startIndex += DOUBLE_BYTES;
+						Pack_double(mTrackerData.trackers[i].Tz).CopyTo(MessageData, startIndex);
+						startIndex += DOUBLE_BYTES;
+						Pack_double(mTrackerData.trackers[i].Rx).CopyTo(MessageData, startIndex);
+						startIndex += DOUBLE_BYTES;
+						Pack_double(mTrackerData.trackers[i].Ry).CopyTo(MessageData, startIndex);
+						startIndex += DOUBLE_BYTES;
+						Pack_double(mTrackerData.trackers[i].Rz).CopyTo(MessageData, startIndex);
+						startIndex += DOUBLE_BYTES;
+						Pack_double(mTrackerData.trackers[i].Rw).CopyTo(MessageData, startIndex);
+						startIndex += DOUBLE_BYTES;
+						Pack_be8((int)mTrackerData.trackers[i].coordinate).CopyTo(MessageData, startIndex++);
+						Pack_bool(mTrackerData.trackers[i].bFocus).CopyTo(MessageData, startIndex++);
+						Pack_be24(mTrackerData.trackers[i].Focus).CopyTo(MessageData, startIndex);
+						startIndex += INT_BE24;
+						Pack_bool(mTrackerData.trackers[i].bZoom).CopyTo(MessageData, startIndex++);
+						Pack_be24(mTrackerData.trackers[i].Zoom).CopyTo(MessageData, startIndex);
+						startIndex += INT_BE24;
+						Pack_bool(mTrackerData.trackers[i].bIris).CopyTo(MessageData, startIndex++);
+						Pack_be24(mTrackerData.trackers[i].Iris).CopyTo(MessageData, startIndex);
+						startIndex += INT_BE24;
+						Pack_be8((int)mTrackerData.trackers[i].PortId).CopyTo(MessageData, startIndex++);
 					}
 					// Data checksum covers every tracker byte and lands at the last index of the
 					// buffer.
-					MessageData[num2] = CalculateCheckSum(MessageData, 32, mTrackerData.trackers.Count * 91);
+					MessageData[startIndex] = CalculateCheckSum(MessageData, MESSAGE_HEADER_SIZE, mTrackerData.trackers.Count * EACH_DEVICE_INFO_SIZE_VER1);
 				}
 			}
 			catch (Exception ex)
@@ -164,7 +163,7 @@ namespace PathRecorder.Services.DataRecord
 			MessageFormat messageFormat = new MessageFormat();
 			int startIndex = 0;
 			// Six bytes cover the format version read below.
-			if (data.Length < 6)
+			if (data.Length < VERSION_BYTES)
 			{
 				result = UnpackResult.UNEXPECTED_DATA_LENGTH;
 				return false;
@@ -172,45 +171,44 @@ namespace PathRecorder.Services.DataRecord
 			int major = Unpack_be8(data, startIndex++);
 			int minor = Unpack_be8(data, startIndex++);
 			int build = Unpack_be16(data, startIndex);
-			startIndex += 2;
+			startIndex += INT_BE16;
 			int revision = Unpack_be16(data, startIndex);
-			startIndex += 2;
+			startIndex += INT_BE16;
 			Version version = Version.Parse($"{major}.{minor}.{build}.{revision}");
-			Version mARS_MSG_FORMAT_VER = MARS_MSG_FORMAT_VER;
 			// Newer formats are rejected; only the exact known version sets the layout sizes.
-			if (version > mARS_MSG_FORMAT_VER)
+			if (version > MARS_MSG_FORMAT_VER)
 			{
 				result = UnpackResult.UNSUPPORTED_VERSION;
 				return false;
 			}
-			if (version == mARS_MSG_FORMAT_VER)
+			if (version == MARS_MSG_FORMAT_VER)
 			{
-				messageFormat.message_header = 31;
-				messageFormat.each_device_info_size = 91;
-				messageFormat.num_devices_pos = 30;
+				messageFormat.message_header = MESSAGE_HEADER_VER1;
+				messageFormat.each_device_info_size = EACH_DEVICE_INFO_SIZE_VER1;
+				messageFormat.num_devices_pos = NUM_DEVICES_POS_VER1;
 			}
 			// For an older version the sizes stay 0, so checks below run against a zero-length
 			// header.
-			if (data.Length < messageFormat.message_header + 1 || data[messageFormat.num_devices_pos] < 0)
+			if (data.Length < messageFormat.message_header + HEADER_CHECKSUM_SIZE || data[messageFormat.num_devices_pos] < 0)
 			{
 				result = UnpackResult.UNEXPECTED_DATA_LENGTH;
 				return false;
 			}
-			if (!VerifyCheckSum(data, 0, messageFormat.message_header))
+			if (!VerifyCheckSum(data, CHECKSUM_BASE, messageFormat.message_header))
 			{
 				result = UnpackResult.INCORRECT_HEADER_CHECKSUM;
 				return false;
 			}
-			int num = data[messageFormat.num_devices_pos];
-			if (num > 0)
+			int devicesNum = data[messageFormat.num_devices_pos];
+			if (devicesNum > 0)
 			{
 				// Total length must be exact: header, header checksum, trackers and data checksum.
-				if (data.Length != messageFormat.message_header + 1 + num * messageFormat.each_device_info_size + 1)
+				if (data.Length != messageFormat.message_header + HEADER_CHECKSUM_SIZE + devicesNum * messageFormat.each_device_info_size + DATA_CHECKSUM_SIZE)
 				{
 					result = UnpackResult.UNEXPECTED_DATA_LENGTH;
 					return false;
 				}
-				if (!VerifyCheckSum(data, messageFormat.message_header + 1, num * messageFormat.each_device_info_size))
+				if (!VerifyCheckSum(data, messageFormat.message_header + HEADER_CHECKSUM_SIZE, devicesNum * messageFormat.each_device_info_size))
 				{
 					result = UnpackResult.INCORRECT_DATA_CHECKSUM;
 					return false;
@@ -220,16 +218,16 @@ namespace PathRecorder.Services.DataRecord
 			major = Unpack_be8(data, startIndex++);
 			minor = Unpack_be8(data, startIndex++);
 			build = Unpack_be16(data, startIndex);
-			startIndex += 2;
+			startIndex += INT_BE16;
 			revision = Unpack_be16(data, startIndex);
-			startIndex += 2;
+			startIndex += INT_BE16;
 			mTrackerData = new TrackerData(major, minor, build, revision);
 			mTrackerData.function = Unpack_be8(data, startIndex++);
 			mTrackerData.timing.ts = Unpack_double(data, startIndex);
-			startIndex += 8;
+			startIndex += DOUBLE_BYTES;
 			mTrackerData.timing.fr.denominator = Unpack_be8(data, startIndex++);
 			mTrackerData.timing.fr.numerator = Unpack_float(data, startIndex);
-			startIndex += 4;
+			startIndex += FLOAT_BYTES;
 			mTrackerData.timing.tc.hh = Unpack_be8(data, startIndex++);
 			mTrackerData.timing.tc.mm = Unpack_be8(data, startIndex++);
 			mTrackerData.timing.tc.ss = Unpack_be8(data, startIndex++);
@@ -237,44 +235,44 @@ namespace PathRecorder.Services.DataRecord
 			// Skips the tracker count and the header checksum byte.
 			startIndex++;
 			startIndex++;
-			if (num > 0)
+			if (devicesNum > 0)
 			{
-				for (int i = 0; i < num; i++)
+				for (int i = 0; i < devicesNum; i++)
 				{
 					// Each tracker is read in exactly the order PackMessage writes it; changing
 					// one side requires changing the other.
 					DateTime timestamp = Unpack_datetime(data, startIndex);
-					startIndex += 8;
-					string serial = Unpack_string(data, startIndex, 12);
-					startIndex += 12;
+					startIndex += DATETIME_BYTES;
+					string serial = Unpack_string(data, startIndex, SERIAL_NUMBER_BYTES);
+					startIndex += SERIAL_NUMBER_BYTES;
 					int status = Unpack_be8(data, startIndex++);
 					double tx = Unpack_double(data, startIndex);
-					startIndex += 8;
+					startIndex += DOUBLE_BYTES;
 					double ty = Unpack_double(data, startIndex);
-					startIndex += 8;
+					startIndex += DOUBLE_BYTES;
 					double tz = Unpack_double(data, startIndex);
-					startIndex += 8;
+					startIndex += DOUBLE_BYTES;
 					double rx = Unpack_double(data, startIndex);
-					startIndex += 8;
+					startIndex += DOUBLE_BYTES;
 					double ry = Unpack_double(data, startIndex);
-					startIndex += 8;
+					startIndex += DOUBLE_BYTES;
 					double rz = Unpack_double(data, startIndex);
-					startIndex += 8;
+					startIndex += DOUBLE_BYTES;
 					double rw = Unpack_double(data, startIndex);
-					startIndex += 8;
+					startIndex += DOUBLE_BYTES;
 					Pose pose = new Pose(tx, ty, tz, rx, ry, rz, rw, serial);
 					pose.timestamp = timestamp;
 					pose.status = status;
 					pose.coordinate = (Pose.COORDINATE)Unpack_be8(data, startIndex++);
 					pose.bFocus = Unpack_bool(data, startIndex++);
 					pose.Focus = Unpack_be24(data, startIndex);
-					startIndex += 3;
+					startIndex += INT_BE24;
 					pose.bZoom = Unpack_bool(data, startIndex++);
 					pose.Zoom = Unpack_be24(data, startIndex);
-					startIndex += 3;
+					startIndex += INT_BE24;
 					pose.bIris = Unpack_bool(data, startIndex++);
 					pose.Iris = Unpack_be24(data, startIndex);
-					startIndex += 3;
+					startIndex += INT_BE24;
 					pose.PortId = (PortState)Unpack_be8(data, startIndex++);
 					mTrackerData.trackers.Add(pose);
 				}

@@ -56,12 +56,12 @@ namespace PathRecorder.Services.DataRecord
 
 		private ToolMessageFormat toolMessageFormat = new ToolMessageFormat();
 
-		private LoggerAPI logger = new LoggerAPI("ToolMessage");
+		private LoggerAPI logger = new LoggerAPI(TAG);
 
 		public ToolMessage()
 		{
-			HeaderData = new byte[22];
-			MessageData = new byte[19];
+			HeaderData = new byte[TOOL_HEADER_SIZE_VER1 + TOOL_HEADER_CHECKSUM_SIZE];
+			MessageData = new byte[TOOL_MESSAGE_FIXED_SIZE_VER1 + TOOL_MESSAGE_CHECKSUM_SIZE];
 			marsmessage = new MarsMessage();
 		}
 
@@ -69,26 +69,26 @@ namespace PathRecorder.Services.DataRecord
 		{
 			// Frame: 4 marker + 2 length + 8 recv time + 4 diff + 1 checksum = 19 bytes before the
 			// MARS payload; SetMarsDataMessage must be called first.
-			int num = 19 + MarsDataMessage.Length;
-			if (MessageData.Length != num)
+			int messageLength = TOOL_MESSAGE_FIXED_SIZE_VER1 + TOOL_MESSAGE_CHECKSUM_SIZE + MarsDataMessage.Length;
+			if (MessageData.Length != messageLength)
 			{
-				MessageData = new byte[num];
+				MessageData = new byte[messageLength];
 			}
 			Array.Clear(MessageData, 0, MessageData.Length);
 			int startIndex = 0;
-			Pack_string("MARS").CopyTo(MessageData, startIndex);
-			startIndex += "MARS".Length;
+			Pack_string(DATA_START_MARKER).CopyTo(MessageData, startIndex);
+			startIndex += DATA_START_MARKER.Length;
 			// Length field counts bytes after the marker and the length field itself; example: a
 			// 32-byte payload gives 19 + 32 - 6 = 45.
-			int num2 = 19 + MarsDataMessage.Length - "MARS".Length - 2;
-			Pack_be16(num2).CopyTo(MessageData, startIndex);
-			startIndex += 2;
+			int remainBytes = TOOL_MESSAGE_FIXED_SIZE_VER1 + TOOL_MESSAGE_CHECKSUM_SIZE + MarsDataMessage.Length - DATA_START_MARKER.Length - INT_BE16;
+			Pack_be16(remainBytes).CopyTo(MessageData, startIndex);
+			startIndex += INT_BE16;
 			Pack_datetime(RecvTime).CopyTo(MessageData, startIndex);
-			startIndex += 8;
+			startIndex += DATETIME_BYTES;
 			Pack_float((float)RecvDiff).CopyTo(MessageData, startIndex);
-			startIndex += 4;
+			startIndex += FLOAT_BYTES;
 			// Checksum covers the 18 fixed bytes only; the payload carries its own checksums.
-			MessageData[startIndex++] = CalculateCheckSum(MessageData, 0, 18);
+			MessageData[startIndex++] = CalculateCheckSum(MessageData, CHECKSUM_BASE, TOOL_MESSAGE_FIXED_SIZE_VER1);
 			MarsDataMessage.CopyTo(MessageData, startIndex);
 			return (byte[])MessageData.Clone();
 		}
@@ -97,40 +97,40 @@ namespace PathRecorder.Services.DataRecord
 		{
 			// message_fixed_size is only set by UnPackToolHeader, so a header must be unpacked
 			// before any frame.
-			if (data.Length < toolMessageFormat.message_fixed_size + 1)
+			if (data.Length < toolMessageFormat.message_fixed_size + TOOL_MESSAGE_CHECKSUM_SIZE)
 			{
 				result = UnpackResult.UNEXPECTED_DATA_LENGTH;
 				return false;
 			}
-			for (int i = 0; i < "MARS".Length; i++)
+			for (int i = 0; i < DATA_START_MARKER.Length; i++)
 			{
-				if (data[i] != "MARS"[i])
+				if (data[i] != DATA_START_MARKER[i])
 				{
 					result = UnpackResult.INCORRECT_TOOL_MESSAGE_FORMAT;
 					return false;
 				}
 			}
-			if (!VerifyCheckSum(data, 0, toolMessageFormat.message_fixed_size))
+			if (!VerifyCheckSum(data, CHECKSUM_BASE, toolMessageFormat.message_fixed_size))
 			{
 				result = UnpackResult.INCORRECT_TOOL_MESSAGE_CHECKSUM;
 				return false;
 			}
-			int num = "MARS".Length + 2;
-			RecvTime = Unpack_datetime(data, num);
-			num += 8;
-			RecvDiff = Unpack_float(data, num);
-			num += 4;
-			num++;
+			int startIndex = DATA_START_MARKER.Length + INT_BE16;
+			RecvTime = Unpack_datetime(data, startIndex);
+			startIndex += DATETIME_BYTES;
+			RecvDiff = Unpack_float(data, startIndex);
+			startIndex += FLOAT_BYTES;
+			startIndex++;
 			// Payload is everything after the 19 fixed bytes.
-			byte[] array = new byte[data.Length - (toolMessageFormat.message_fixed_size + 1)];
-			Array.Copy(data, num, array, 0, data.Length - (toolMessageFormat.message_fixed_size + 1));
+			byte[] marsData = new byte[data.Length - (toolMessageFormat.message_fixed_size + TOOL_MESSAGE_CHECKSUM_SIZE)];
+			Array.Copy(data, startIndex, marsData, 0, data.Length - (toolMessageFormat.message_fixed_size + TOOL_MESSAGE_CHECKSUM_SIZE));
 			// DataType from the header decides how the payload is parsed; other types just skip
 			// the payload.
 			if (DataType == enDataType.Calibration)
 			{
-				if (!marsmessage.UnPackMessage(array, out var result2))
+				if (!marsmessage.UnPackMessage(marsData, out var unpackResult))
 				{
-					result = result2;
+					result = unpackResult;
 					return false;
 				}
 				TrackerData = marsmessage.GetTrackerData();
@@ -147,7 +147,7 @@ namespace PathRecorder.Services.DataRecord
 					TrackerData.trackers.Clear();
 				}
 				D1Message d1Message = new D1Message();
-				if (!d1Message.UnPackMessage(array))
+				if (!d1Message.UnPackMessage(marsData))
 				{
 					result = UnpackResult.UNPACK_FREED_FAILED;
 					return false;
@@ -155,9 +155,9 @@ namespace PathRecorder.Services.DataRecord
 				// The D1 position values are divided by 1000 to get the pose translation.
 				Pose pose = new Pose
 				{
-					Tx = (double)d1Message.GetX() / 1000.0,
-					Ty = (double)d1Message.GetY() / 1000.0,
-					Tz = (double)d1Message.GetZ() / 1000.0
+					Tx = d1Message.GetX() / 1000.0,
+					Ty = d1Message.GetY() / 1000.0,
+					Tz = d1Message.GetZ() / 1000.0
 				};
 				// Pan maps to Z, tilt to X, roll to Y, applied in ZYX order.
 				Quaternion quaternion = BRARIBEXRotation.EulerToQuat(new Vector3
@@ -193,29 +193,29 @@ namespace PathRecorder.Services.DataRecord
 		{
 			if (HeaderData == null)
 			{
-				HeaderData = new byte[22];
+				HeaderData = new byte[TOOL_HEADER_SIZE_VER1 + TOOL_HEADER_CHECKSUM_SIZE];
 			}
 			Array.Clear(HeaderData, 0, HeaderData.Length);
 			int startIndex = 0;
 			try
 			{
-				Pack_string("brariBex").CopyTo(HeaderData, startIndex);
-				startIndex += "brariBex".Length;
+				Pack_string(BRARIBEX_HEADER).CopyTo(HeaderData, startIndex);
+				startIndex += BRARIBEX_HEADER.Length;
 				// Length field after marker and itself: 22 - 8 - 2 = 12.
-				int stdInData = 22 - "brariBex".Length - 2;
-				Pack_be16(stdInData).CopyTo(HeaderData, startIndex);
-				startIndex += 2;
-				Version version = Version.Parse("0.1.0.0");
+				int remainBytes = TOOL_HEADER_SIZE_VER1 + TOOL_HEADER_CHECKSUM_SIZE - BRARIBEX_HEADER.Length - INT_BE16;
+				Pack_be16(remainBytes).CopyTo(HeaderData, startIndex);
+				startIndex += INT_BE16;
+				Version version = Version.Parse(TOOL_MSG_FORMAT_VER);
 				Pack_be8(version.Major).CopyTo(HeaderData, startIndex++);
 				Pack_be8(version.Minor).CopyTo(HeaderData, startIndex++);
 				Pack_be16(version.Build).CopyTo(HeaderData, startIndex);
-				startIndex += 2;
+				startIndex += INT_BE16;
 				Pack_be16(version.Revision).CopyTo(HeaderData, startIndex);
-				startIndex += 2;
+				startIndex += INT_BE16;
 				Pack_be8((int)DataType).CopyTo(HeaderData, startIndex++);
 				Pack_float(FrameRate).CopyTo(HeaderData, startIndex);
-				startIndex += 4;
-				HeaderData[startIndex] = CalculateCheckSum(HeaderData, 0, 21);
+				startIndex += FLOAT_BYTES;
+				HeaderData[startIndex] = CalculateCheckSum(HeaderData, CHECKSUM_BASE, TOOL_HEADER_SIZE_VER1);
 			}
 			catch (Exception ex)
 			{
@@ -226,22 +226,22 @@ namespace PathRecorder.Services.DataRecord
 
 		public bool UnPackToolHeader(byte[] data, out string returnMsg)
 		{
-			if (data.Length < "brariBex".Length)
+			if (data.Length < BRARIBEX_HEADER.Length)
 			{
 				returnMsg = "Unpack tool header failed: Unexpected data length";
 				return false;
 			}
-			for (int i = 0; i < "brariBex".Length; i++)
+			for (int i = 0; i < BRARIBEX_HEADER.Length; i++)
 			{
-				if (data[i] != "brariBex"[i])
+				if (data[i] != BRARIBEX_HEADER[i])
 				{
 					returnMsg = "Unpack tool header failed: Incorrect header format";
 					return false;
 				}
 			}
 			// Skips the marker and the 2-byte length field.
-			int startIndex = "brariBex".Length + 2;
-			if (startIndex + 6 > data.Length)
+			int startIndex = BRARIBEX_HEADER.Length + INT_BE16;
+			if (startIndex + VERSION_BYTES > data.Length)
 			{
 				returnMsg = "Unpack tool header failed: Unexpected data length";
 				return false;
@@ -249,27 +249,27 @@ namespace PathRecorder.Services.DataRecord
 			int major = Unpack_be8(data, startIndex++);
 			int minor = Unpack_be8(data, startIndex++);
 			int build = Unpack_be16(data, startIndex);
-			startIndex += 2;
+			startIndex += INT_BE16;
 			int revision = Unpack_be16(data, startIndex);
-			startIndex += 2;
+			startIndex += INT_BE16;
 			Version version = Version.Parse($"{major}.{minor}.{build}.{revision}");
-			Version version2 = Version.Parse("0.1.0.0");
-			if (version > version2)
+			Version supportedVersion = Version.Parse(TOOL_MSG_FORMAT_VER);
+			if (version > supportedVersion)
 			{
-				returnMsg = $"Tool message version {version} is newer than supported version {version2}";
+				returnMsg = $"Tool message version {version} is newer than supported version {supportedVersion}";
 				return false;
 			}
-			if (version == version2)
+			if (version == supportedVersion)
 			{
-				toolMessageFormat.header_size = 21;
-				toolMessageFormat.message_fixed_size = 18;
+				toolMessageFormat.header_size = TOOL_HEADER_SIZE_VER1;
+				toolMessageFormat.message_fixed_size = TOOL_MESSAGE_FIXED_SIZE_VER1;
 			}
-			if (data.Length != toolMessageFormat.header_size + 1)
+			if (data.Length != toolMessageFormat.header_size + TOOL_HEADER_CHECKSUM_SIZE)
 			{
 				returnMsg = "Unpack tool header failed: Unexpected data length";
 				return false;
 			}
-			if (!VerifyCheckSum(data, 0, toolMessageFormat.header_size))
+			if (!VerifyCheckSum(data, CHECKSUM_BASE, toolMessageFormat.header_size))
 			{
 				returnMsg = "Unpack tool header failed: Incorrect tool header checksum";
 				return false;
@@ -319,7 +319,7 @@ namespace PathRecorder.Services.DataRecord
 
 		public string GetBRARIBEXHeader()
 		{
-			return "brariBex";
+			return BRARIBEX_HEADER;
 		}
 
 		public void SetDataType(enDataType _DataType)
@@ -344,7 +344,7 @@ namespace PathRecorder.Services.DataRecord
 
 		public string GetDataStartMarker()
 		{
-			return "MARS";
+			return DATA_START_MARKER;
 		}
 	}
 }

@@ -47,14 +47,14 @@ namespace PathRecorder.Services.DataRecord
 			{
 				return false;
 			}
-			byte b = 0;
+			byte checkSum = 0;
 			for (int i = startIndex; i < startIndex + count; i++)
 			{
-				b = (byte)(b ^ data[i]);
+				checkSum = (byte)(checkSum ^ data[i]);
 			}
 			// Example: bytes 0x01, 0x02, 0x04 give 0x07, so the byte at startIndex+count must be
 			// 0x07.
-			if ((b & 0xFF) == data[startIndex + count])
+			if ((checkSum & 0xFF) == data[startIndex + count])
 			{
 				return true;
 			}
@@ -67,12 +67,12 @@ namespace PathRecorder.Services.DataRecord
 		/// </summary>
 		public byte CalculateCheckSum(byte[] data, int startIndex, int count)
 		{
-			byte b = 0;
+			byte checkSum = 0;
 			for (int i = startIndex; i < startIndex + count; i++)
 			{
-				b = (byte)(b ^ data[i]);
+				checkSum = (byte)(checkSum ^ data[i]);
 			}
-			return (byte)(b & 0xFF);
+			return (byte)(checkSum & 0xFF);
 		}
 
 		/// <summary>
@@ -84,31 +84,28 @@ namespace PathRecorder.Services.DataRecord
 			{
 				return int.MinValue;
 			}
-			int num = 0;
-            return num | InData[startIndex];
+			return InData[startIndex];
 		}
 
 		public int Unpack_be16(byte[] InData, int startIndex)
 		{
 			// A value ending on the last byte of the array is read; one that would pass the end
 			// reads as int.MinValue.
-			if (startIndex + 2 > InData.Length)
+			if (startIndex + INT_BE16 > InData.Length)
 			{
 				return int.MinValue;
 			}
-			int num = 0;
 			// Big-endian: bytes 0x12, 0x34 give 0x1234.
-			return (num | InData[startIndex]) << 8 | InData[startIndex + 1];
+			return InData[startIndex] << 8 | InData[startIndex + 1];
 		}
 
 		public int Unpack_be24(byte[] InData, int startIndex)
 		{
-			if (startIndex + 3 > InData.Length)
+			if (startIndex + INT_BE24 > InData.Length)
 			{
 				return int.MinValue;
 			}
-			int num = 0;
-			return ((num | InData[startIndex]) << 8 | InData[startIndex + 1]) << 8 | InData[startIndex + 2];
+			return (InData[startIndex] << 8 | InData[startIndex + 1]) << 8 | InData[startIndex + 2];
 		}
 
 		public byte[] Pack_be8(int InData)
@@ -122,13 +119,13 @@ namespace PathRecorder.Services.DataRecord
 		/// </summary>
 		public byte[] Pack_be16(int InData)
 		{
-			byte[] obj = new byte[2]
+			byte[] outData = new byte[2]
 			{
 				0,
 				(byte)(InData & 0xFF)
 			};
-			obj[0] = (byte)(InData >> 8 & 0xFF);
-			return obj;
+			outData[0] = (byte)(InData >> 8 & 0xFF);
+			return outData;
 		}
 
 		/// <summary>
@@ -136,20 +133,20 @@ namespace PathRecorder.Services.DataRecord
 		/// </summary>
 		public byte[] Pack_be24(int InData)
 		{
-			byte[] obj = new byte[3]
+			byte[] outData = new byte[3]
 			{
 				0,
 				0,
 				(byte)(InData & 0xFF)
 			};
-			obj[1] = (byte)(InData >> 8 & 0xFF);
-			obj[0] = (byte)(InData >> 16 & 0xFF);
-			return obj;
+			outData[1] = (byte)(InData >> 8 & 0xFF);
+			outData[0] = (byte)(InData >> 16 & 0xFF);
+			return outData;
 		}
 
 		public float Unpack_float(byte[] InData, int startIndex)
 		{
-			if (startIndex + 4 > InData.Length)
+			if (startIndex + FLOAT_BYTES > InData.Length)
 			{
 				return float.MinValue;
 			}
@@ -165,7 +162,7 @@ namespace PathRecorder.Services.DataRecord
 
 		public double Unpack_double(byte[] InData, int startIndex)
 		{
-			if (startIndex + 8 > InData.Length)
+			if (startIndex + DOUBLE_BYTES > InData.Length)
 			{
 				return double.MinValue;
 			}
@@ -179,7 +176,7 @@ namespace PathRecorder.Services.DataRecord
 
 		public DateTime Unpack_datetime(byte[] InData, int startIndex)
 		{
-			if (startIndex + 8 > InData.Length)
+			if (startIndex + DATETIME_BYTES > InData.Length)
 			{
 				return DateTime.MinValue;
 			}

@@ -171,8 +171,6 @@ namespace PathRecorder.Common
 
             // Build the log file name.
             
-            logFilePath = "PathRecoderLog_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".txt";
-            // This assignment replaces the one above and sets the name actually used.
             logFilePath =  Path.Combine(path, $"{logName}_{DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")}.txt");
             WriteLine(LoggerLevel.LOG.ToString(),TAG,"Log file at: "+ logFilePath);
 

@@ -191,7 +191,7 @@ class ToolMessage : DataEncrypt
             tracker.Rx = q.I;
             tracker.Ry = q.J;
             tracker.Rz = q.K;
-            tracker.Rw = q.U; ;
+            tracker.Rw = q.U;
 
             /* zoom / focus for video base rym + dfs */
             if (D1message.GetZoom() != 0x00)

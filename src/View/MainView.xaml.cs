@@ -65,7 +65,7 @@ namespace PathRecorder.View
             int keyCount = 88;
             for (int i = 0; i <= keyCount; i++)
             {
-                int keyValue = (int)(33 * i);
+                int keyValue = 33 * i;
                 var keyFrame = new System.Windows.Media.Animation.DiscreteObjectKeyFrame
                 {
                     KeyTime = TimeSpan.FromMilliseconds(keyValue),

@@ -327,7 +327,7 @@ namespace PathRecorder.ViewModels
 
             if (VersionCompare(updateVersion, currentVersion))
             {
-                updateDialog = new UpdateDialog(updateVersion, fileSize.ToString("F" + 2.ToString()));
+                updateDialog = new UpdateDialog(updateVersion, fileSize.ToString("F2"));
                 updateDialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 updateDialog.Topmost = true;
                 updateDialog.StartUpdate = StartUpdate;

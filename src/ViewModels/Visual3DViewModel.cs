@@ -84,13 +84,13 @@ namespace PathRecorder.ViewModels
         {    
             get
             {
-                return new DelegateCommand((Action<object>)((obj) =>
+                return new DelegateCommand(obj =>
                 {
                     logger.WriteLine(LoggerLevel.LOG, $"EnableCuttingPlanes: {obj}");
                     // The command parameter must be a boxed bool; a null parameter throws when it
                     // is cast.
                     EnableCutPlanes = (bool)(obj as Nullable<bool>);
-                }));
+                });
             }
         }
         private bool mEnableCutPlanes;
@@ -114,8 +114,8 @@ namespace PathRecorder.ViewModels
                 logger.WriteLine(LoggerLevel.LOG, $"Interface Enable Devices {index} : {enable}");
             }
 
-            // Map the enum to an array slot. With NumTrackers = 4, BASE_STATION2 maps to slot 4 +
-            // 1 = 5.
+            // Map the enum to an array slot. With NumTrackers = 6, BASE_STATION2 maps to slot 6 +
+            // 1 = 7.
             VR_DEVICES i = index;
             if(index >= VR_DEVICES.BASE_STATION1)
             {

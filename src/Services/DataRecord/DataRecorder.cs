@@ -516,7 +516,7 @@ namespace PathRecorder.Services.DataRecord
             if (timeTick == 0)
                 timeTick = data.timing.ts + BRARIBEXConstant.DATA_WAITING_COUNT * 1000;
 
-            timeTick = timeTick + (double)(1000.0 / fps);
+            timeTick = timeTick + 1000.0 / fps;
             data.timing.ts = timeTick;
             // Tracker entries are removed, so generated frames carry timing only and no poses.
             data.trackers.Clear();

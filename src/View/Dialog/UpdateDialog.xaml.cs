@@ -39,7 +39,7 @@ namespace PathRecorder.View.Dialog
             int keyCount = 88;
             for (int i = 0; i <= keyCount; i++)
             {
-                int keyValue = (int)(33 * i);
+                int keyValue = 33 * i;
                 var keyFrame = new System.Windows.Media.Animation.DiscreteObjectKeyFrame
                 {
                     KeyTime = TimeSpan.FromMilliseconds(keyValue),

@@ -1,6 +1,4 @@
-using System.Windows;
 using System.Windows.Media.Media3D;
-using Material = System.Windows.Media.Media3D.Material;
 
 namespace PathRecorder.Services.VisualizeConvert.Interface
 {

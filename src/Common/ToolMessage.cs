@@ -350,7 +350,7 @@ class ToolMessage : DataEncrypt
 
     }
 
-    public byte[] MessaageEncrypt(TrackerData mTrackerData)
+    public byte[] MessageEncrypt(TrackerData mTrackerData)
     {
         marsmessage.SetTrackerData(mTrackerData);
         return marsmessage.PackMessage();

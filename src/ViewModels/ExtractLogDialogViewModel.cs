@@ -22,7 +22,7 @@ namespace PathRecorder.ViewModels
         /// <summary>
         /// Zips off the UI thread, then closes the dialog on the UI thread.
         /// </summary>
-        public void StartExtracing()
+        public void StartExtracting()
         {
             logger.Flush();
             Task.Run(() =>

@@ -26,7 +26,7 @@ namespace PathRecorder.ViewModels
 
         public RecExceptionDialogViewModel(string title, string content, DialogType dialogType, string btnConfirm, string btnCancel)
         {
-            UpadteDialog(title, content, dialogType, btnConfirm, btnCancel);
+            UpdateDialog(title, content, dialogType, btnConfirm, btnCancel);
         }
 
         private string mTitle;
@@ -97,12 +97,12 @@ namespace PathRecorder.ViewModels
             });
         }
 
-        public DialogType UpadteDialog()
+        public DialogType GetDialogType()
         {
             return mDialogType;
         }
 
-        public void UpadteDialog(string title, string content, DialogType dialogType, string btnConfirm, string btnCancel)
+        public void UpdateDialog(string title, string content, DialogType dialogType, string btnConfirm, string btnCancel)
         {
             Title = title;
             Content = content;

@@ -277,7 +277,7 @@ namespace PathRecorder.Services.DataRecord
                     var toolMessage = new ToolMessage();
                     // Its own MarsMessage, since the UDP callback unpacks into marsMessage meanwhile.
                     var frameMessage = new MarsMessage(0, 0, 0, 0);
-                    bool isFristFrame = true;
+                    bool isFirstFrame = true;
                     while (true)
                     {
                         if (token.IsCancellationRequested == true)
@@ -292,7 +292,7 @@ namespace PathRecorder.Services.DataRecord
                             {
                                 // The header needs the frame rate, so it is taken from the first
                                 // packet that unpacks; packets that fail before that are dropped.
-                                if(isFristFrame == true)
+                                if(isFirstFrame == true)
                                 {
                                     if (frameMessage.UnPackMessage(binaryData.data, out var unpackResult) == false)
                                     {
@@ -308,7 +308,7 @@ namespace PathRecorder.Services.DataRecord
                                     toolMessage.SetFrameRate((float)sample.timing.fr.numerator);
 
                                     bw.Write(toolMessage.PackToolHeader());
-                                    isFristFrame = false;
+                                    isFirstFrame = false;
                                 }
 
                                 toolMessage.SetMarsDataMessage(binaryData.data);

@@ -280,7 +280,7 @@ namespace PathRecorder.Services.DataRecord
 			return true;
 		}
 
-		public byte[] MessaageEncrypt(TrackerData mTrackerData)
+		public byte[] MessageEncrypt(TrackerData mTrackerData)
 		{
 			marsmessage.SetTrackerData(mTrackerData);
 			return marsmessage.PackMessage();

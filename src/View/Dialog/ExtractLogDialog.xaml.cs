@@ -55,7 +55,7 @@ namespace PathRecorder.View.Dialog
         /// </summary>
         internal void StartExtractLog()
         {
-            extractLogDialogViewModel?.StartExtracing();
+            extractLogDialogViewModel?.StartExtracting();
         }
     }
 }

@@ -27,7 +27,7 @@ namespace PathRecorder.View.Dialog
         /// </summary>
         internal DialogType GetDialogType()
         {
-            return (recExceptionDialogViewModel?.UpadteDialog()).Value;
+            return (recExceptionDialogViewModel?.GetDialogType()).Value;
         }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace PathRecorder.View.Dialog
         /// </summary>
         internal void UpdateDialog(string title, string content, RecExceptionDialogViewModel.DialogType dialogType, string btnConfirm, string btnCancel)
         {
-            recExceptionDialogViewModel?.UpadteDialog(title, content, dialogType, btnConfirm, btnCancel);
+            recExceptionDialogViewModel?.UpdateDialog(title, content, dialogType, btnConfirm, btnCancel);
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace PathRecorder.Services.DataRecord
 			startIndex += DATA_START_MARKER.Length;
 			// Length field counts bytes after the marker and the length field itself; example: a
 			// 32-byte payload gives 19 + 32 - 6 = 45.
-			int remainBytes = TOOL_MESSAGE_FIXED_SIZE_VER1 + TOOL_MESSAGE_CHECKSUM_SIZE + MarsDataMessage.Length - DATA_START_MARKER.Length - INT_BE16;
+			int remainBytes = messageLength - DATA_START_MARKER.Length - INT_BE16;
 			Pack_be16(remainBytes).CopyTo(MessageData, startIndex);
 			startIndex += INT_BE16;
 			Pack_datetime(RecvTime).CopyTo(MessageData, startIndex);
